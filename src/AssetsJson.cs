@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEditor;
 using UnityEngine;
+using ALVERIX.SolvaZo.AssetGenerator.VRMSpecification;
 
 namespace ALVERIX.SolvaZo.AssetGenerator
 {
@@ -159,9 +160,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
     /// <summary>
     /// Holds the render type name; it defaults to opaque when none is given.
     /// </summary>
-    public class TagMap
+    public class TagMap : Dictionary<string, string>
     {
-        public string RenderType = "Opaque";
+        public string RenderType => TryGetValue("RenderType", out var renderType) ? renderType : "Opaque";
     }
 
     public class MeshChunk
@@ -377,5 +378,40 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         public List<ImageChunk> images = new List<ImageChunk>();
         public Extensions extensions = new Extensions();
         public bool ShouldSerializeanimations() { return animations.Count > 0; }
+    }
+
+    public class MaterialChunk
+    {
+    }
+
+    public class Buffer
+    {
+    }
+
+    public class Animation
+    {
+    }
+
+    public class Asset
+    {
+    }
+
+    public class ImageChunk
+    {
+        public string name;
+        public int bufferView;
+    }
+
+    public class Extensions
+    {
+        public ExtensionVRM VRM;
+    }
+
+    /// <summary>
+    /// The VRM extension, as far as the material reader needs it.
+    /// </summary>
+    public class ExtensionVRM
+    {
+        public List<MaterialPropertiesVRM> materialProperties = new List<MaterialPropertiesVRM>();
     }
 }

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BufferView = ALVERIX.SolvaZo.AssetGenerator.VRMSpecification.BufferView;
 using Unity.Collections;
-using WebComponentType = ALVERIX.SolvaZo.AssetGenerator.VRMSpecification.ComponentType;
+using WebComponentType = ALVERIX.SolvaZo.AssetGenerator.WebComponentType;
 using System.Threading.Tasks;
 
 namespace ALVERIX.SolvaZo.AssetGenerator
@@ -42,6 +42,55 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var x = reader.ReadSingle();
             var y = reader.ReadSingle();
             return new Vector2(x, y);
+        }
+
+        /// <summary>
+        /// Read floating points of vector3.
+        ///
+        /// x, y, z
+        /// </summary>
+        public static Vector3 ReadVector3(this BinaryReader reader)
+        {
+            var x = reader.ReadSingle();
+            var y = reader.ReadSingle();
+            var z = reader.ReadSingle();
+            return new Vector3(x, y, z);
+        }
+
+        /// <summary>
+        /// Read floating points of quaternion.
+        ///
+        /// x, y, z, w
+        /// </summary>
+        public static Quaternion ReadQuaternion(this BinaryReader reader)
+        {
+            var x = reader.ReadSingle();
+            var y = reader.ReadSingle();
+            var z = reader.ReadSingle();
+            var w = reader.ReadSingle();
+            return new Quaternion(x, y, z, w);
+        }
+
+        /// <summary>
+        /// Read the bytes up to a 0 byte, decoded as UTF-8; the 0 byte is consumed.
+        /// </summary>
+        public static string ReadNullTerminatedString(this BinaryReader reader)
+        {
+            var bytes = new List<byte>();
+            byte value;
+            while ((value = reader.ReadByte()) != 0)
+            {
+                bytes.Add(value);
+            }
+            return System.Text.Encoding.UTF8.GetString(bytes.ToArray());
+        }
+
+        /// <summary>
+        /// Read an int32, or 0 where the stream has ended (optional sections of older files).
+        /// </summary>
+        public static int TryReadInt32(this BinaryReader reader)
+        {
+            return reader.BaseStream.Position < reader.BaseStream.Length ? reader.ReadInt32() : 0;
         }
 
         /// <summary>

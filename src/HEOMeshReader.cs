@@ -5,6 +5,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using ALVERIX.SolvaZo.VRM;
+using ALVERIX.SolvaZo.AssetGenerator.VRMSpecification;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

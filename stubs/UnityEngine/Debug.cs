@@ -1,0 +1,18 @@
+// Plain stand-in for the game engine's scripting API (not the engine): Debug (console logging) and SerializeField.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        static string Text(object message) { return message == null ? "Null" : message.ToString(); }
+
+        public static void Log(object message) { Console.Out.WriteLine(Text(message)); }
+        public static void LogWarning(object message) { Console.Error.WriteLine("[Warning] " + Text(message)); }
+        public static void LogError(object message) { Console.Error.WriteLine("[Error] " + Text(message)); }
+        public static void LogException(Exception exception) { Console.Error.WriteLine("[Error] " + Text(exception)); }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+}
