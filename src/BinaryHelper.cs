@@ -72,13 +72,14 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         /// <summary>
-        /// Read the bytes up to a 0 byte, decoded as UTF-8; the 0 byte is consumed.
+        /// Read the bytes up to a 0 byte or the end of the stream, decoded as UTF-8; the 0 byte is
+        /// consumed.
         /// </summary>
         public static string ReadNullTerminatedString(this BinaryReader reader)
         {
             var bytes = new List<byte>();
             byte value;
-            while ((value = reader.ReadByte()) != 0)
+            while (reader.BaseStream.Position < reader.BaseStream.Length && (value = reader.ReadByte()) != 0)
             {
                 bytes.Add(value);
             }
