@@ -60,7 +60,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     }
                     
                     // PNGからピクセルデータを取り出し
-                    var pixels = tex.GetPixelData<Color>(0).ToArray();
+                    var pixels = tex.GetPixels();
                     cubemap.SetPixels(pixels, (CubemapFace)k);
                 }
 

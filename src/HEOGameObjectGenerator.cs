@@ -37,7 +37,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 
                 // The sections have no index, so each read must run in file order and consume its
                 // whole section, even when its result is not used.
-                ReadUntilTexture(reader, dir);
+                var textureReader = ReadUntilTexture(reader, dir);
                 
                 ReadUntilProbe(reader, go, dir);
                 
@@ -53,6 +53,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 await ReadUntilMesh(reader, version);
                 
                 var materialReader = ReadUntilMaterial(reader, version);
+                materialReader.Setup(textureReader);
 
                 // The index comes from the order in which the materials were read, so the same
                 // file always gives the same keys.

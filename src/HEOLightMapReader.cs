@@ -9,6 +9,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
     public class HEOLightMapReader : IDisposable
     {
         [SerializeField] private List<LightmapData> _lightMap;
+        public List<LightmapData> LightMaps => _lightMap;
         
         /// <summary>
         /// [lightmap リスト]

@@ -415,6 +415,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
         public void SetupLightMap(HEOLightMapReader mapReader)
         {
+            LightmapSettings.lightmaps = mapReader.LightMaps.ToArray();
             for (var i = 0; i < _nodes.Count; i++)
             {
                 var nodeData = _nodes[i];
