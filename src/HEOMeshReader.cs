@@ -151,10 +151,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                         mesh.RecalculateBounds();
                     }
 
-                    var indexBytes =
-                        BinaryHelper.GetBytesByAccessors(core, primitive.indices);
-
-                    var triangles = BinaryHelper.ToUInt32List(indexBytes);
+                    var triangles = GetIndices(core, primitive.indices, 0);
                     // Each triangle's winding is reversed here.
                     triangles = InversTriangle(triangles);
                     mesh.SetIndices(triangles, MeshTopology.Triangles, subMeshIndex);

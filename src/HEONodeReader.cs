@@ -643,6 +643,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             {
                 armStretch = _humanBoneData.ArmStretch,
                 feetSpacing = _humanBoneData.FeetSpacing,
+                legStretch = _humanBoneData.LegStretch,
                 lowerArmTwist = _humanBoneData.LowerArmTwist,
                 lowerLegTwist = _humanBoneData.LowerLegTwist,
                 upperArmTwist = _humanBoneData.UpperArmTwist,
