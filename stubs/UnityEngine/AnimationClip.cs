@@ -132,7 +132,5 @@ namespace UnityEngine
             if (index >= 0) m_Curves[index].curve = copy;
             else m_Curves.Add(new Binding { path = relativePath, type = type, propertyName = propertyName, curve = copy });
         }
-
-        public void ClearCurves() => m_Curves.Clear();
     }
 }

@@ -26,10 +26,6 @@ namespace UnityEngine
     public struct HumanLimit
     {
         public bool useDefaultValues { get; set; }
-        public Vector3 min { get; set; }
-        public Vector3 max { get; set; }
-        public Vector3 center { get; set; }
-        public float axisLength { get; set; }
     }
 
     public struct HumanBone

@@ -22,8 +22,6 @@ namespace UnityEditor
 
         public override bool Equals(object obj) => obj is EditorCurveBinding other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(path, type, propertyName);
-        public static bool operator ==(EditorCurveBinding a, EditorCurveBinding b) => a.Equals(b);
-        public static bool operator !=(EditorCurveBinding a, EditorCurveBinding b) => !a.Equals(b);
     }
 
     public static class AnimationUtility

@@ -149,7 +149,7 @@ namespace UnityEngine
             m_Tags = new Dictionary<string, string>(source.m_Tags);
         }
 
-        public Shader shader { get { return m_Shader; } set { m_Shader = value; } }
+        public Shader shader { get { return m_Shader; } }
 
         // -1 (the default) means the shader's queue.
         public int renderQueue
@@ -172,7 +172,7 @@ namespace UnityEngine
 
         public void SetTexture(string name, Texture value) { m_Textures[name] = value; }
         public Texture GetTexture(string name) { return m_Textures.TryGetValue(name, out Texture t) ? t : null; }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
+        public Texture mainTexture { get { return GetTexture("_MainTex"); } }
 
         // A texture's scale and offset live in its "<name>_ST" vector (scale x, y, offset x, y).
         Vector4 GetST(string name) { return m_Vectors.TryGetValue(name + "_ST", out Vector4 v) ? v : new Vector4(1, 1, 0, 0); }
@@ -193,11 +193,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
-        public string[] shaderKeywords
-        {
-            get { return m_Keywords.ToArray(); }
-            set { m_Keywords = new List<string>(); if (value != null) foreach (string k in value) EnableKeyword(k); }
-        }
 
         // An empty value removes the override, as the engine does.
         public void SetOverrideTag(string tag, string val)

@@ -12,17 +12,14 @@ namespace UnityEngine
         public float weight0, weight1, weight2, weight3;
     }
 
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         Vector3 m_Center, m_Extents;
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-        public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
-        public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
-        public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
-        public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+        public Vector3 min { get { return m_Center - m_Extents; } }
+        public Vector3 max { get { return m_Center + m_Extents; } }
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -37,11 +34,6 @@ namespace UnityEngine
                       new Vector3(Math.Max(hi.x, point.x), Math.Max(hi.y, point.y), Math.Max(hi.z, point.z)));
         }
 
-        public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
-        public override bool Equals(object other) { return other is Bounds b && Equals(b); }
-        public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
-        public static bool operator ==(Bounds a, Bounds b) { return a.m_Center == b.m_Center && a.m_Extents == b.m_Extents; }
-        public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
         public override string ToString() { return "Center: " + m_Center + ", Extents: " + m_Extents; }
     }
 
@@ -67,24 +59,6 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) m_UVs[i] = new Vector2[0];
         }
 
-        // A deep copy (used by MeshFilter.mesh).
-        internal Mesh Copy()
-        {
-            var m = (Mesh)MemberwiseClone();
-            m.m_Destroyed = false;
-            m.m_UVs = (Vector2[][])m_UVs.Clone();
-            m.m_SubMeshes = new List<SubMesh>();
-            foreach (SubMesh s in m_SubMeshes) m.m_SubMeshes.Add(new SubMesh { indices = (int[])s.indices.Clone(), topology = s.topology });
-            m.m_BlendShapes = new List<BlendShape>();
-            foreach (BlendShape b in m_BlendShapes)
-            {
-                var nb = new BlendShape { name = b.name };
-                nb.frames.AddRange(b.frames);
-                m.m_BlendShapes.Add(nb);
-            }
-            return m;
-        }
-
         // ---- vertex attributes ----
 
         public int vertexCount { get { return m_Vertices.Length; } }
@@ -92,15 +66,14 @@ namespace UnityEngine
         public Vector3[] vertices
         {
             get { return (Vector3[])m_Vertices.Clone(); }
-            set { SetVertices(value); }
         }
 
-        public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } set { SetChannel(ref m_Normals, value, "normals"); } }
-        public Vector4[] tangents { get { return (Vector4[])m_Tangents.Clone(); } set { SetChannel(ref m_Tangents, value, "tangents"); } }
-        public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { SetChannel(ref m_Colors, value, "colors"); } }
+        public Vector3[] normals { get { return (Vector3[])m_Normals.Clone(); } }
+        public Vector4[] tangents { get { return (Vector4[])m_Tangents.Clone(); } }
+        public Color[] colors { get { return (Color[])m_Colors.Clone(); } }
         public BoneWeight[] boneWeights { get { return (BoneWeight[])m_BoneWeights.Clone(); } set { SetChannel(ref m_BoneWeights, value, "boneWeights"); } }
-        public Vector2[] uv { get { return (Vector2[])m_UVs[0].Clone(); } set { SetUVs(0, value); } }
-        public Vector2[] uv2 { get { return (Vector2[])m_UVs[1].Clone(); } set { SetUVs(1, value); } }
+        public Vector2[] uv { get { return (Vector2[])m_UVs[0].Clone(); } }
+        public Vector2[] uv2 { get { return (Vector2[])m_UVs[1].Clone(); } }
 
         public Matrix4x4[] bindposes
         {
@@ -150,10 +123,8 @@ namespace UnityEngine
 
         public void SetNormals(List<Vector3> inNormals) { SetChannel(ref m_Normals, inNormals == null ? null : inNormals.ToArray(), "normals"); }
         public void SetNormals(Vector3[] inNormals) { SetChannel(ref m_Normals, inNormals, "normals"); }
-        public void SetTangents(List<Vector4> inTangents) { SetChannel(ref m_Tangents, inTangents == null ? null : inTangents.ToArray(), "tangents"); }
         public void SetTangents(Vector4[] inTangents) { SetChannel(ref m_Tangents, inTangents, "tangents"); }
         public void SetColors(List<Color> inColors) { SetChannel(ref m_Colors, inColors == null ? null : inColors.ToArray(), "colors"); }
-        public void SetColors(Color[] inColors) { SetChannel(ref m_Colors, inColors, "colors"); }
 
         static void CheckChannel(int channel)
         {
@@ -167,14 +138,6 @@ namespace UnityEngine
         {
             CheckChannel(channel);
             SetChannel(ref m_UVs[channel], uvs, channel == 0 ? "uv" : "uv" + (channel + 1));
-        }
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            CheckChannel(channel);
-            if (uvs == null) throw new ArgumentNullException(nameof(uvs));
-            uvs.Clear();
-            uvs.AddRange(m_UVs[channel]);
         }
 
         // ---- sub-meshes and indices ----
@@ -228,27 +191,9 @@ namespace UnityEngine
 
         public int[] GetIndices(int submesh) { return (int[])GetSubMesh(submesh).indices.Clone(); }
 
-        public MeshTopology GetTopology(int submesh) { return GetSubMesh(submesh).topology; }
-
-        public int[] triangles
-        {
-            get
-            {
-                var all = new List<int>();
-                foreach (SubMesh s in m_SubMeshes)
-                    if (s.topology == MeshTopology.Triangles) all.AddRange(s.indices);
-                return all.ToArray();
-            }
-            set
-            {
-                subMeshCount = 1;
-                SetIndices(value, MeshTopology.Triangles, 0);
-            }
-        }
-
         // ---- bounds, normals, tangents ----
 
-        public Bounds bounds { get { return m_Bounds; } set { m_Bounds = value; } }
+        public Bounds bounds { get { return m_Bounds; } }
 
         public void RecalculateBounds()
         {
@@ -373,7 +318,6 @@ namespace UnityEngine
         }
 
         public string GetBlendShapeName(int shapeIndex) { return GetShape(shapeIndex).name; }
-        public int GetBlendShapeFrameCount(int shapeIndex) { return GetShape(shapeIndex).frames.Count; }
         public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) { return GetFrame(shapeIndex, frameIndex).weight; }
 
         public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)

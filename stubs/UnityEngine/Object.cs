@@ -24,8 +24,6 @@ namespace UnityEngine
             obj.OnDestroyImmediate();
         }
 
-        public static void Destroy(Object obj) { DestroyImmediate(obj); }
-
         internal virtual void OnDestroyImmediate() { }
 
         public static T Instantiate<T>(T original) where T : Object
@@ -64,8 +62,6 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public Component() { }
-
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
 
@@ -76,8 +72,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
-        public bool TryGetComponent<T>(out T component) where T : class { return gameObject.TryGetComponent(out component); }
-        public T GetComponentInChildren<T>() where T : class { return gameObject.GetComponentInChildren<T>(); }
         public T[] GetComponentsInChildren<T>() where T : class { return gameObject.GetComponentsInChildren<T>(); }
 
         internal virtual Component CloneComponent() { return (Component)MemberwiseClone(); }
@@ -92,7 +86,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class GameObject : Object
@@ -219,7 +212,7 @@ namespace UnityEngine
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
 
-        public Transform parent { get { return m_Parent; } set { SetParent(value); } }
+        public Transform parent { get { return m_Parent; } }
 
         public void SetParent(Transform p) { SetParent(p, true); }
 
@@ -287,7 +280,6 @@ namespace UnityEngine
 
         public Vector3 localEulerAngles
         {
-            get { return m_LocalRotation.eulerAngles; }
             set { localRotation = Quaternion.Euler(value); }
         }
 
@@ -301,15 +293,6 @@ namespace UnityEngine
         {
             get { return (object)m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation; }
             set { localRotation = (object)m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value; }
-        }
-
-        public Vector3 lossyScale
-        {
-            get
-            {
-                Matrix4x4 s = Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(rotation), Vector3.one) * localToWorldMatrix;
-                return new Vector3(s.m00, s.m11, s.m22);
-            }
         }
 
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)

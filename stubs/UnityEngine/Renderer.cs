@@ -10,23 +10,10 @@ namespace UnityEngine
     {
         Material[] m_Materials = new Material[0];
 
-        public bool enabled { get; set; } = true;
-
         public Material[] sharedMaterials
         {
             get { return (Material[])m_Materials.Clone(); }
             set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
-        }
-
-        public Material sharedMaterial
-        {
-            get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
-            set
-            {
-                Material[] m = m_Materials.Length > 0 ? (Material[])m_Materials.Clone() : new Material[1];
-                m[0] = value;
-                m_Materials = m;
-            }
         }
 
         public bool receiveShadows { get; set; } = true;
@@ -73,40 +60,12 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_OwnsMesh;
 
-        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; m_OwnsMesh = false; } }
-
-        // As the engine: the first read gives this filter its own copy of the shared mesh (or a new mesh when it has none).
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) { m_Mesh = new Mesh(); m_OwnsMesh = true; }
-                if (!m_OwnsMesh)
-                {
-                    Mesh copy = m_Mesh.Copy();
-                    copy.name = m_Mesh.name + " Instance";
-                    m_Mesh = copy;
-                    m_OwnsMesh = true;
-                }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_OwnsMesh = true; }
-        }
-
-        internal override Component CloneComponent()
-        {
-            var c = (MeshFilter)base.CloneComponent();
-            c.m_OwnsMesh = false;
-            return c;
-        }
+        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; } }
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public class BoxCollider : Collider
@@ -124,7 +83,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
     }
 
     public class CapsuleCollider : Collider
@@ -138,6 +96,5 @@ namespace UnityEngine
     public class ReflectionProbe : Behaviour
     {
         public Vector3 size { get; set; } = new Vector3(10, 10, 10);
-        public Vector3 center { get; set; }
     }
 }

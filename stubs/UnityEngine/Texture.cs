@@ -1,8 +1,6 @@
 // Plain stand-in for the game engine's scripting API (not the engine): Texture, Texture2D, TextureFormat, ImageConversion,
 // Cubemap, CubemapFace, LightmapData, LightmapSettings, ReceiveGI.
 using System;
-using System.Runtime.InteropServices;
-using Unity.Collections;
 
 namespace UnityEngine
 {
@@ -47,76 +45,39 @@ namespace UnityEngine
 
         public TextureFormat format { get { return m_Format; } }
 
-        // Channel layout of each uncompressed format: one letter a channel; size 1 = byte, 2 = ushort, 'h' = half, 4 = float.
-        static (string channels, char size) Layout(TextureFormat f)
+        // Channel layout of each uncompressed format: one letter a channel, one byte each.
+        static string Layout(TextureFormat f)
         {
             switch (f)
             {
-                case TextureFormat.Alpha8: return ("a", '1');
-                case TextureFormat.RGB24: return ("rgb", '1');
-                case TextureFormat.RGBA32: return ("rgba", '1');
-                case TextureFormat.ARGB32: return ("argb", '1');
-                case TextureFormat.BGRA32: return ("bgra", '1');
-                case TextureFormat.R16: return ("r", '2');
-                case TextureFormat.RHalf: return ("r", 'h');
-                case TextureFormat.RGHalf: return ("rg", 'h');
-                case TextureFormat.RGBAHalf: return ("rgba", 'h');
-                case TextureFormat.RFloat: return ("r", '4');
-                case TextureFormat.RGFloat: return ("rg", '4');
-                case TextureFormat.RGBAFloat: return ("rgba", '4');
-                default: return (null, '0');
+                case TextureFormat.RGBA32: return "rgba";
+                default: return null;
             }
         }
 
         internal static int BytesPerPixel(TextureFormat f)
         {
-            switch (f)
-            {
-                case TextureFormat.ARGB4444: case TextureFormat.RGBA4444: case TextureFormat.RGB565: return 2;
-                case TextureFormat.DXT1: case TextureFormat.DXT5: return 1;   // block-compressed; size kept approximate
-            }
-            var (ch, size) = Layout(f);
-            return ch.Length * (size == '1' ? 1 : size == '4' ? 4 : 2);
+            return Layout(f).Length;
         }
 
-        static (string, char) ReadableLayout(TextureFormat f)
+        static string ReadableLayout(TextureFormat f)
         {
             var l = Layout(f);
-            if (l.Item1 == null) throw new InvalidOperationException("Unsupported texture format " + f + " for reading or writing pixels.");
+            if (l == null) throw new InvalidOperationException("Unsupported texture format " + f + " for reading or writing pixels.");
             return l;
         }
 
         Color Decode(int pixel)
         {
-            var (ch, size) = ReadableLayout(m_Format);
-            int step = size == '1' ? 1 : size == '4' ? 4 : 2;
-            int o = pixel * ch.Length * step;
+            string ch = ReadableLayout(m_Format);
+            int o = pixel * ch.Length;
             var c = new Color(0, 0, 0, 1);
-            if (ch == "a") c = new Color(1, 1, 1, 1);
-            for (int i = 0; i < ch.Length; i++, o += step)
+            for (int i = 0; i < ch.Length; i++, o++)
             {
-                float v = size == '1' ? m_Data[o] / 255f
-                        : size == '2' ? BitConverter.ToUInt16(m_Data, o) / 65535f
-                        : size == 'h' ? (float)BitConverter.ToHalf(m_Data, o)
-                        : BitConverter.ToSingle(m_Data, o);
+                float v = m_Data[o] / 255f;
                 switch (ch[i]) { case 'r': c.r = v; break; case 'g': c.g = v; break; case 'b': c.b = v; break; default: c.a = v; break; }
             }
             return c;
-        }
-
-        void Encode(int pixel, Color c)
-        {
-            var (ch, size) = ReadableLayout(m_Format);
-            int step = size == '1' ? 1 : size == '4' ? 4 : 2;
-            int o = pixel * ch.Length * step;
-            for (int i = 0; i < ch.Length; i++, o += step)
-            {
-                float v = ch[i] == 'r' ? c.r : ch[i] == 'g' ? c.g : ch[i] == 'b' ? c.b : c.a;
-                if (size == '1') m_Data[o] = (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-                else if (size == '2') BitConverter.TryWriteBytes(new Span<byte>(m_Data, o, 2), (ushort)Math.Round(Math.Clamp(v, 0f, 1f) * 65535f));
-                else if (size == 'h') BitConverter.TryWriteBytes(new Span<byte>(m_Data, o, 2), (Half)v);
-                else BitConverter.TryWriteBytes(new Span<byte>(m_Data, o, 4), v);
-            }
         }
 
         // Row by row, starting with the bottom row.
@@ -133,33 +94,6 @@ namespace UnityEngine
             x = ((x % m_Width) + m_Width) % m_Width;
             y = ((y % m_Height) + m_Height) % m_Height;
             return Decode(y * m_Width + x);
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Color[] c = GetPixels();
-            var result = new Color32[c.Length];
-            for (int i = 0; i < c.Length; i++) result[i] = c[i];
-            return result;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length != m_Width * m_Height)
-                throw new ArgumentException("Texture2D.SetPixels: the array must hold width * height (" + (m_Width * m_Height) + ") colours.");
-            for (int i = 0; i < colors.Length; i++) Encode(i, colors[i]);
-        }
-
-        public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-
-        // The raw bytes of the pixels reinterpreted as T (for RGBA32, four bytes a pixel).
-        public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
-        {
-            if (mipLevel != 0) throw new ArgumentException("Only mip level 0 is kept by this stand-in.", nameof(mipLevel));
-            T[] data = MemoryMarshal.Cast<byte, T>(m_Data).ToArray();
-            return new NativeArray<T>(data, Allocator.None);
         }
 
         internal void SetRaw(int width, int height, TextureFormat format, byte[] data)
@@ -215,8 +149,6 @@ namespace UnityEngine
             for (int i = 0; i < 6; i++) m_Faces[i] = new Color[width * width];
         }
 
-        public TextureFormat format { get { return m_Format; } }
-
         static int FaceIndex(CubemapFace face)
         {
             if (face < CubemapFace.PositiveX || face > CubemapFace.NegativeZ) throw new ArgumentException("Invalid cubemap face " + face + ".");
@@ -239,14 +171,11 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
     public class LightmapData
     {
         public Texture2D lightmapColor { get; set; }
-        public Texture2D lightmapDir { get; set; }
-        public Texture2D shadowMask { get; set; }
     }
 
     public static class LightmapSettings
