@@ -138,14 +138,12 @@ namespace UnityEngine
 
     public class Cubemap : Texture
     {
-        readonly TextureFormat m_Format;
         readonly Color[][] m_Faces = new Color[6][];
 
         public Cubemap(int width, TextureFormat format, bool mipChain)
         {
             if (width <= 0) throw new ArgumentException("Cubemap width must be greater than zero.");
             m_Width = m_Height = width;
-            m_Format = format;
             for (int i = 0; i < 6; i++) m_Faces[i] = new Color[width * width];
         }
 
