@@ -18,10 +18,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         private List<MaterialData> _materiaDatas;
         private List<Material> _materials = new List<Material>();
         /// <summary>
-        /// Holds the positions, counted over created materials only, of materials whose WaitTime is
-        /// above zero. TryAddUVScroll looks an index up here.
+        /// Holds the data of materials whose WaitTime is above zero, keyed by their positions counted
+        /// over created materials only. TryAddUVScroll looks an index up here.
         /// </summary>
-        private List<Int32> _needHEOUVScroller = new List<Int32>();
+        private Dictionary<Int32, MaterialData> _needHEOUVScroller = new Dictionary<Int32, MaterialData>();
         //NOTE Color
         private static readonly String _tex0Name = "_MainTex";
         //NOTE Normal
@@ -30,14 +30,13 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <summary>
         /// These texture slot names are static and set by CreateMaterial. A name set for one
         /// material stays for every later material and every other reader until another shader type
-        /// overwrites it.
+        /// overwrites it. _tex1Name is set back to "_BumpMap" for each material; Fur renames it.
         /// </summary>
         private static String _tex3Name = "";
         private static String _tex4Name = "";
         private static String _tex5Name = "";
         /// <summary>
-        /// UTS switches this to "_BaseColor" and MToon sets it back. Other types keep whatever the
-        /// previous material left here.
+        /// CreateMaterial sets this back to "_Color" for each material; UTS switches it to "_BaseColor".
         /// </summary>
         private static String _ColorPropertyName = "_Color";
         private static readonly String _MetallicPropertyName = "_Metallic";
@@ -436,7 +435,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         public void Setup(HEOTextureListReader textures)
         {
-            _needHEOUVScroller = new List<int>();
+            _needHEOUVScroller = new Dictionary<Int32, MaterialData>();
             _materials = new List<Material>();
             var count = 0;
             foreach (var data in _materiaDatas)
@@ -549,7 +548,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     SetTexture(mat, data.TextureIndex5, _tex5Name, textures);
                 }
 
-                // Scale and offset apply to the slot names current at this point. After a Fur
+                // Scale and offset apply to the slot names current at this point. For a Fur
                 // material, _tex1Name is "_NoiseTex".
                 SetTextureScale(mat, _tex0Name, data.Texture0Scale);
                 SetTextureOffset(mat, _tex0Name, data.Texture0Offset);
@@ -559,7 +558,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 // position.
                 if (data.WaitTime > 0.0f)
                 {
-                    _needHEOUVScroller.Add(count);
+                    _needHEOUVScroller.Add(count, data);
                 }
 
                 switch (data.Type)
@@ -726,6 +725,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         private Material CreateMaterial(ShaderType type, String name, MaterialData data)
         {
+            // Each material starts from the default normal and colour names; Fur and UTS rename them.
+            _tex1Name = "_BumpMap";
+            _ColorPropertyName = "_Color";
             switch (type)
             {
                 case ShaderType.Standard:
@@ -811,8 +813,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     {
                         throw new ShaderNotFoundException(furName);
                     }
-                    // The normal slot is renamed here for Fur, and the new name stays in effect
-                    // for every material that follows.
+                    // The normal slot is renamed here for Fur.
                     _tex1Name = "_NoiseTex";
                     return new Material(fur) { name = name };
 
@@ -899,16 +900,15 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         /// <summary>
-        /// Returns false when the index was not marked in Setup. Otherwise it hands the data entry
-        /// at the same index to EventBridge.
+        /// Returns false when the index was not marked in Setup. Otherwise it hands the data of the
+        /// material at the same index to EventBridge.
         /// </summary>
         public Boolean TryAddUVScroll(Int32 index, GameObject go)
         {
-            if (!_needHEOUVScroller.Contains(index))
+            if (!_needHEOUVScroller.TryGetValue(index, out var data))
             {
                 return false;
             }
-            var data = _materiaDatas[index];
             EventBridge.RequestScroller(go, data);
             return true;
         }

@@ -14,9 +14,7 @@ namespace AssetGenerator.Tests
     /// <summary>
     /// HEO scenes written by HeoWriter, loaded through the job. EventBridge's events,
     /// LightmapSettings.lightmaps and HEOMaterialReader's slot names are static, so these tests
-    /// share the "engine statics" collection. Fur renames the normal slot and UTS the colour
-    /// property for every later material, so the scenes here put MToon first and assert no
-    /// normal map.
+    /// share the "engine statics" collection.
     /// </summary>
     [Collection("engine statics")]
     public class HeoSceneTests
@@ -328,6 +326,56 @@ namespace AssetGenerator.Tests
             Assert.Equal((2450, true, 0.5f), (byName["Cutout"].renderQueue, byName["Cutout"].IsKeywordEnabled("_ALPHATEST_ON"), byName["Cutout"].GetFloat("_Cutoff")));
             Assert.Equal((3000, 3f), (byName["DoubleTransparent"].renderQueue, byName["DoubleTransparent"].GetFloat("_Mode")));
             Assert.Equal(1, byName["Double"].GetInt("_CullMode"));
+        }
+
+        /// <summary>
+        /// A Standard "Stone" after a Fur, after a UTS, and after a Custom and a Fur: Stone keeps its
+        /// normal map and colour, and the scroller request for it carries Stone's own data.
+        /// </summary>
+        [Fact]
+        public async Task MaterialsBeforeStone_LeaveItsSlotsAndItsScrollerData()
+        {
+            var stoneColor = new Color(0.8f, 0.7f, 0.6f, 1);
+            async Task<(Material[], MaterialData)> Load(int created, Func<HeoWriter, HeoWriter> materials)
+            {
+                var dir = TestFiles.NewFolder();
+                foreach (var name in new[] { "main", "normal", "emission" }) Png(dir, $"tex/{name}.png", 0xFF0000FF);
+                var writer = new HeoWriter(43).Textures("main.png", "normal.png", "emission.png").Probes().Lightmaps().CubeMaps().TextureSetting()
+                    .I(1).Node("Node", Vector3.zero, Quaternion.identity, Vector3.one, -1, 0)
+                    .I(1).Mesh(Triangle, null, null, Enumerable.Range(0, created).Select(m => (m, new[] { 0, 1, 2 })).ToArray());
+                var path = materials(writer).BoneTables().Save(dir);
+                MaterialData scrolled = null;
+                Action<GameObject, MaterialData> scroll = (go, d) => scrolled = d;
+                EventBridge.OnNeedScroller += scroll;
+                try
+                {
+                    var scene = await GameObjectGenerator.GenerateAsync(path);
+                    return (scene.transform.Find("Node").GetComponent<MeshRenderer>().sharedMaterials, scrolled);
+                }
+                finally
+                {
+                    EventBridge.OnNeedScroller -= scroll;
+                }
+            }
+
+            var (afterFur, _) = await Load(2, w => w.I(2)
+                .Material("Fur", ShaderType.Fur, Color.white, new[] { -1, 0 }).F(0.2f).I(16)
+                .Material("Stone", ShaderType.Standard, stoneColor, new[] { 0, 1, 2 }).F(0, 0));
+            Assert.Equal(("main", "normal", "emission"), (afterFur[1].GetTexture("_MainTex").name,
+                afterFur[1].GetTexture("_BumpMap")?.name, afterFur[1].GetTexture("_EmissionMap").name));
+            Assert.Equal("main", afterFur[0].GetTexture("_NoiseTex").name);
+
+            var (afterUts, _) = await Load(2, w => w.I(2)
+                .Material("Uts", ShaderType.UTS, Color.blue).C(Color.red).F(0.1f, 0.2f).C(Color.green).F(0.3f, 0.4f, 0.05f).C(Color.black)
+                .Material("Stone", ShaderType.Standard, stoneColor).F(0, 0));
+            Assert.Equal((Color.blue, stoneColor), (afterUts[0].GetColor("_BaseColor"), afterUts[1].GetColor("_Color")));
+
+            var (_, scrolled) = await Load(3, w => w.I(4)
+                .Material("Custom", ShaderType.Custom, Color.white).CustomTail()
+                .Material("Fur", ShaderType.Fur, Color.white).F(0.2f).I(16)
+                .Material("Stone", ShaderType.Standard, stoneColor, scroll: (1.5f, 3f, new[] { new Vector2(0.5f, 0), new Vector2(0, 0.5f) })).F(0, 0)
+                .Material("Glass", ShaderType.Unlit, Color.white));
+            Assert.Equal(("Stone", 1.5f, 3f, 2), (scrolled.Name, scrolled.WaitTime, scrolled.ScrollTime, scrolled.StepUVList?.Count));
         }
 
         [Fact]
