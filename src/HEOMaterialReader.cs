@@ -757,7 +757,6 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     {
                         throw new ShaderNotFoundException("VRM/MToon");
                     }
-                    _ColorPropertyName = "_Color";
                     _useMaterialColor = true;
                     _tex4Name = "_SphereAdd";
                     _tex5Name = "_RimTexture";
