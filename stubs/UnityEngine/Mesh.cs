@@ -1,6 +1,7 @@
 // Plain stand-in for the game engine's scripting API (not the engine): Mesh, Bounds, BoneWeight, MeshTopology.
 using System;
 using System.Collections.Generic;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -53,6 +54,7 @@ namespace UnityEngine
         List<SubMesh> m_SubMeshes = new List<SubMesh> { new SubMesh() };
         List<BlendShape> m_BlendShapes = new List<BlendShape>();
         Bounds m_Bounds;
+        IndexFormat m_IndexFormat = IndexFormat.UInt16;
 
         public Mesh()
         {
@@ -86,6 +88,11 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices)
         {
             Vector3[] v = inVertices == null ? new Vector3[0] : (Vector3[])inVertices.Clone();
+            if (m_IndexFormat == IndexFormat.UInt16 && v.Length > 65535)
+            {
+                Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices.");
+                return;
+            }
             int maxIndex = -1;
             foreach (SubMesh s in m_SubMeshes) foreach (int i in s.indices) maxIndex = Math.Max(maxIndex, i);
             if (maxIndex >= v.Length)
@@ -141,6 +148,13 @@ namespace UnityEngine
         }
 
         // ---- sub-meshes and indices ----
+
+        // 16 bit (the default) holds up to 65535 vertices; a change sets subMeshCount to one and clears the indices.
+        public IndexFormat indexFormat
+        {
+            get { return m_IndexFormat; }
+            set { m_IndexFormat = value; m_SubMeshes = new List<SubMesh> { new SubMesh() }; }
+        }
 
         public int subMeshCount
         {
