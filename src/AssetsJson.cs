@@ -186,6 +186,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 /// </summary>
                 public int TEXCOORD_0 = -1;
                 public int TEXCOORD_1 = -1;
+                public bool ShouldSerializeTEXCOORD_0() { return TEXCOORD_0 != -1; }
+                public bool ShouldSerializeTEXCOORD_1() { return TEXCOORD_1 != -1; }
             }
 
             public class TargetData
@@ -200,13 +202,6 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             public int material;
 
             public int mode;
-            /// <summary>
-            /// Newtonsoft calls ShouldSerialize plus member name to decide whether to write a
-            /// member. These take names from the nested attributes, so they are not matched to a
-            /// member of this class.
-            /// </summary>
-            public bool ShouldSerializeTEXCOORD_0() { return attributes.TEXCOORD_0 != -1; }
-            public bool ShouldSerializeTEXCOORD_1() { return attributes.TEXCOORD_1 != -1; }
             public TargetData[] targets;
             public Extras extras;
         }
@@ -233,10 +228,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         public Vector3 Translation => new Vector3(translation[0], translation[1], translation[2]);
 
         /// <summary>
-        /// The default rotation is all zeros, which is not the identity quaternion, so
-        /// ShouldSerializerotation writes it out.
+        /// The default rotation is the identity quaternion (x, y, z, w), which
+        /// ShouldSerializerotation leaves out.
         /// </summary>
-        public float[] rotation = new float[] { 0, 0, 0, 0 };
+        public float[] rotation = new float[] { 0, 0, 0, 1 };
         [JsonIgnore]
         public Quaternion Rotation => new Quaternion(rotation[0], rotation[1], rotation[2], rotation[3]);
 
@@ -263,7 +258,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
     {
         public int mesh = -1;
         public string name = "";
-        public float[] rotation = new float[] { 0, 0, 0, 0 };
+        public float[] rotation = new float[] { 0, 0, 0, 1 };
         public float[] scale = new float[] { 1, 1, 1 };
         public float[] translation = new float[] { 0, 0, 0 };
         public int skin = -1;

@@ -588,7 +588,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var accessorBufferSize = accessorCount * TypeLength(type) * ComponentTypeLength(compType);
 
             var bufferView = (jsonChunk.GetProperty("bufferViews") as JArray)[bufferViewIndex];
-            var bufferViewByteOffset = bufferView["byteOffset"].Value<int>();
+            var bufferViewByteOffset = bufferView["byteOffset"]?.Value<int>() ?? 0;
             var bufferIndex = bufferView["buffer"].Value<int>();
 
             // Binary chunks are looked up one past the buffer index, so buffer n maps to chunk n +
@@ -618,7 +618,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             var bufferView = bufferViewList[index];
 
-            var byteOffset = bufferView["byteOffset"].Value<int>();
+            var byteOffset = bufferView["byteOffset"]?.Value<int>() ?? 0;
             var bufferID = bufferView["buffer"].Value<int>();
             var byteLength = bufferView["byteLength"].Value<int>();
 

@@ -30,7 +30,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 		/// </summary>
 		public VRMParserCore(string path)
 		{
-			using (FileStream fileStream = File.Open(path, FileMode.Open))
+			using (FileStream fileStream = File.OpenRead(path))
 			using (BinaryReader reader = new BinaryReader(fileStream))
 			{
 				Parse(reader);
@@ -128,13 +128,12 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 						{
 							var bufferView = bufferViews[textureIndex];
 							var bufferIndex = bufferView?["buffer"]?.Value<int>();
-							var offset = bufferView?["byteOffset"]?.Value<int>();
+							var byteOffset = bufferView?["byteOffset"]?.Value<int>() ?? 0;
 							var size = bufferView?["byteLength"]?.Value<int>();
 
-							if (bufferIndex != null && offset != null && size != null)
+							if (bufferIndex != null && size != null)
 							{
 								var bufferId = bufferIndex.Value;
-								var byteOffset = offset.Value;
 								var byteLength = size.Value;
 
 								// Buffer n is taken to be chunk n + 1, since chunk 0 is the JSON
@@ -171,6 +170,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 									}
 									else
 									{
+										UnityEngine.Object.DestroyImmediate(thumbnail);
 										Debug.LogWarning("Image not readable");
 									}
 								}
