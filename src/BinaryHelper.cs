@@ -230,13 +230,12 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var minimum = reader.ReadVector3();
             var maximum = reader.ReadVector3();
 
+            // A 16-bit index mesh holds at most 65535 vertices.
+            if (vertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.SetVertices(vertexArray);
 
             if (hasNormal){
                 mesh.SetNormals(normalArray);
-            }else{
-                // When the file has no normals, they are rebuilt from the triangle data.
-                mesh.RecalculateNormals();
             }
 
             // With 65536 vertices or fewer, every index fits in a ushort (highest index 65535), so
@@ -269,6 +268,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                 // The final true recalculates bounds from these indices.
                 mesh.SetIndices(submeshIndexList, MeshTopology.Triangles, i, true);
+            }
+
+            if (!hasNormal){
+                // When the file has no normals, they are rebuilt from the triangle data.
+                mesh.RecalculateNormals();
             }
 
             return mesh;
@@ -329,6 +333,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 vertexCount += dracoSubMesh.vertices.Count();
             }
 
+            if (maxVertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             // ToArray copies the data out first. The Temp buffers can then be disposed before the
             // index pass.
             mesh.SetVertices(meshVertices.ToArray());
@@ -481,6 +486,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var minimum = reader.ReadVector3();
             var maximum = reader.ReadVector3();
 
+            if (vertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.SetVertices(vertexArray);
             // An empty list passes through when a flag is absent. A non-empty list must have one
             // entry per vertex.

@@ -429,5 +429,30 @@ namespace AssetGenerator.Tests
             error = await Assert.ThrowsAsync<ParseException>(() => new HEOGameObjectGenerator().GenerateHEOInformation(older));
             Assert.Equal(older, Assert.IsType<NotSupportedVersionException>(error.InnerException).Message);
         }
+
+        [Fact]
+        public void ColliderMeshWithoutNormals_TakesThemFromItsTriangles()
+        {
+            var mesh = new HeoWriter(43, header: false).I(3).B(0, 0, 0, 0, 0, 0).V(Triangle[0]).V(Triangle[1]).V(Triangle[2])
+                .F(0, 0, 0, 0, 0, 0).I(1, 3).B(0, 0, 1, 0, 2, 0).Reader().ReadMesh();
+
+            Assert.All(mesh.normals, n => Assert.Equal(new Vector3(0, 0, 1), n));
+        }
+
+        [Fact]
+        public async Task MeshRecords_Over65535Vertices_KeepThemAll()
+        {
+            // 65536 vertices: the file still holds 16-bit indices, the mesh needs 32-bit ones.
+            var big = new Vector3[65536];
+            var plain = new HeoWriter(39, header: false).Mesh(big, null, null, (0, new[] { 0, 1, 65535 })).Reader().ReadMesh(out _);
+            var collider = new HeoWriter(43, header: false).I(65536).B(0, 0, 0, 0, 0, 0).F(new float[65536 * 3 + 6])
+                .I(1, 3).B(0, 0, 1, 0, 255, 255).Reader().ReadMesh();
+            var (draco, _) = await new HeoWriter(43, header: false).Draco((Drc("grid.drc"), 0), (Drc("grid.drc"), 1)).Reader().ReadDracoMesh();
+
+            Assert.Equal((65536, 65536, 66248), (plain.vertexCount, collider.vertexCount, draco.vertexCount));
+            Assert.Equal(new[] { 0, 1, 65535 }, plain.GetIndices(0));
+            Assert.Equal(new[] { 0, 1, 65535 }, collider.GetIndices(0));
+            Assert.Equal(66247, draco.GetIndices(1).Max());
+        }
     }
 }
