@@ -282,7 +282,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 SetBindValue(info, anim, ref boneName2Humanbone);
             }
 
-            SetBlendShape(info);
+            SetBlendShape(info, baseClip, anim);
             SetDefaultPosition(info, baseClip);
             SetDefaultRotate(info, baseClip);
             SetDefaultScale(info, baseClip);
@@ -294,9 +294,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 baseClip = HumanoidHelper.Convert(anim.gameObject, baseClip);
             }
 
-            // SetBlendShape builds curves but binds none to the clip, so calling it here changes
-            // nothing in the result.
-            SetBlendShape(info);
+            // The humanoid clip holds only muscle and root curves, so the blend shape curves are
+            // bound to it again.
+            SetBlendShape(info, baseClip, anim);
             return baseClip;
         }
 
@@ -348,10 +348,12 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         /// <summary>
-        /// BlendShape AnimationSet
+        /// BlendShape AnimationSet: each track is bound on every SkinnedMeshRenderer under the
+        /// Animator whose mesh has a blend shape of that name; without an Animator none is bound.
         /// </summary>
-        static void SetBlendShape(HEMFieldInfo info)
+        static void SetBlendShape(HEMFieldInfo info, AnimationClip clip, Animator anim)
         {
+            if (anim == default) return;
             foreach (var shape in info.ShapeList)
             {
                 var shapeName = $"{BLEND_SHAPE_TYPE}{shape.Name}";
@@ -359,6 +361,14 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 foreach (var shapeData in shape.BlendShapeValues)
                 {
                     curve.AddKey(shapeData.Key, shapeData.Value);
+                }
+
+                foreach (var renderer in anim.GetComponentsInChildren<SkinnedMeshRenderer>())
+                {
+                    if (renderer.sharedMesh && renderer.sharedMesh.GetBlendShapeIndex(shape.Name) >= 0)
+                    {
+                        clip.SetCurve(GetRelativePath(anim, renderer.transform), typeof(SkinnedMeshRenderer), shapeName, curve);
+                    }
                 }
             }
         }

@@ -188,6 +188,23 @@ namespace AssetGenerator.Tests
         }
 
         [Fact]
+        public async Task BlendShapeTracksReachTheRenderer()
+        {
+            var model = await LoadModel();
+            var mesh = model.GetComponentInChildren<SkinnedMeshRenderer>().sharedMesh;
+            mesh.AddBlendShapeFrame("Smile", 100, new Vector3[mesh.vertexCount], null, null);
+            var clip = new Clip { Name = "Face", Shapes = new[] { ("Smile", new[] { (0f, 0f), (1f, 0.5f) }), ("Wink", new[] { (0f, 1f) }) } };
+
+            var decoded = DecodeHEM.GetAnimationClips(WriteHem(clip), model.GetComponent<Animator>()).Single();
+
+            // Weights, scaled to 0..100, are bound on the renderer whose mesh has the shape; no
+            // mesh has "Wink".
+            var shape = AnimationUtility.GetCurveBindings(decoded).Single(b => b.type == typeof(SkinnedMeshRenderer));
+            Assert.Equal(("Root/Body", "blendShape.Smile"), (shape.path, shape.propertyName));
+            Assert.Equal(25f, AnimationUtility.GetEditorCurve(decoded, shape).Evaluate(0.5f), 3);
+        }
+
+        [Fact]
         public async Task HumanoidConversionSamplesEveryFrame()
         {
             var model = await LoadModel();
