@@ -157,6 +157,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         private static void SetTransformFromCurves(Transform root, Dictionary<EditorCurveBinding, AnimationCurve> curves, float time)
         {
+            // Rotation components are gathered per transform and set once after the loop, since
+            // each write of localRotation normalises it and would alter the components set before.
+            var rotations = new Dictionary<Transform, Quaternion>();
             foreach (var curveData in curves)
             {
                 var curveBinding = curveData.Key;
@@ -183,14 +186,12 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
                 else if (propertyName.StartsWith("m_LocalRotation"))
                 {
-                    var rot = targetTransform.localRotation;
-                    // Quaternion components are set one at a time with no normalisation; the
-                    // values in between only come from the source curves.
+                    var rot = rotations.TryGetValue(targetTransform, out var gathered) ? gathered : targetTransform.localRotation;
                     if (propertyName.EndsWith(".x")) rot.x = value;
                     else if (propertyName.EndsWith(".y")) rot.y = value;
                     else if (propertyName.EndsWith(".z")) rot.z = value;
                     else if (propertyName.EndsWith(".w")) rot.w = value;
-                    targetTransform.localRotation = rot;
+                    rotations[targetTransform] = rot;
                 }
                 else if (propertyName.StartsWith("m_LocalScale"))
                 {
@@ -201,6 +202,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     targetTransform.localScale = scale;
                 }
             }
+            foreach (var (targetTransform, rot) in rotations) targetTransform.localRotation = rot;
         }
         
         /// <summary>

@@ -210,6 +210,9 @@ namespace AssetGenerator.Tests
             var model = await LoadModel();
             var source = new AnimationClip { name = "Short", frameRate = 30 };
             source.SetCurve("Root/Hips", typeof(Transform), "m_LocalPosition.y", new AnimationCurve(new Keyframe(0, 1), new Keyframe(0.101f, 2)));
+            // A 90 degree turn about x, keyed one component at a time.
+            source.SetCurve("Root/Hips/LeftUpperLeg", typeof(Transform), "m_LocalRotation.x", new AnimationCurve(new Keyframe(0, 0.7071068f)));
+            source.SetCurve("Root/Hips/LeftUpperLeg", typeof(Transform), "m_LocalRotation.w", new AnimationCurve(new Keyframe(0, 0.7071068f)));
 
             var converted = HumanoidHelper.Convert(model, source);
 
@@ -218,6 +221,8 @@ namespace AssetGenerator.Tests
             Assert.Equal(5, rootY.length);
             Assert.Equal(4 / 30f, rootY.keys.Last().time, 5);
             Assert.Equal(30, converted.frameRate);
+            var leg = HumanTrait.MuscleName[HumanTrait.MuscleFromBone((int)HumanBodyBones.LeftUpperLeg, 0)];
+            Assert.Equal(0.5f, Math.Abs(Curve(converted, "", leg).Evaluate(0)), 4);
             // The model itself is not moved by the sampling.
             Assert.Equal(1f, model.transform.Find("Root/Hips").localPosition.y);
         }
