@@ -108,7 +108,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <returns></returns>
         public static List<AnimationClip> GetAnimationClips(string path, Animator anim = default)
         {
-            using var sr = new BinaryReader(new FileStream(path, FileMode.Open));
+            using var sr = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
             var animClips = new List<AnimationClip>();
             if (sr.ReadNullTerminatedString() == HEAD_FLAG)
             {
