@@ -450,8 +450,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 _materials.Add(mat);
 
                 // The numeric value of the blend mode enum is written to _Mode as is. The render
-                // queue and alpha-test keyword are set here directly, because setting _Mode alone
-                // does not update them.
+                // queue, blend factors, depth write and alpha keywords are set here directly, because
+                // setting _Mode alone does not update them.
                 mat.SetFloat("_Mode", (Single)data.BlendMode);
                 switch (data.BlendMode)
                 {
@@ -468,6 +468,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     case BlendMode.Fade:
                     case BlendMode.Transparent:
                         mat.renderQueue = (Int32)RenderQueue.Transparent;
+                        mat.SetInt("_SrcBlend", (Int32)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                        mat.SetInt("_DstBlend", (Int32)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
+                        mat.SetInt("_ZWrite", 0);
+                        mat.EnableKeyword("_ALPHABLEND_ON");
                         break;
                 }
 
@@ -480,8 +484,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                 if (mat.HasProperty("_CullMode"))
                 {
-                    // CullMode holds the double-sided flag, so true writes 1 here.
-                    mat.SetInt("_CullMode", data.CullMode ? 1 : 0);
+                    // CullMode holds the double-sided flag: true culls nothing (Off, 0), false culls
+                    // back faces (Back, 2).
+                    mat.SetInt("_CullMode", data.CullMode ? 0 : 2);
                 }
 
                 if (mat.HasProperty(_ColorPropertyName))
@@ -842,6 +847,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                         shader = "ALVERIX/DalnevikChanDoubleSidedCutoff";
                         break;
 
+                    case BlendMode.Fade:
                     case BlendMode.Transparent:
                         shader = "ALVERIX/DalnevikChanDoubleSidedTransparent";
                         break;
@@ -849,7 +855,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             }
             else
             {
-                if (data.BlendMode == BlendMode.Transparent)
+                if (data.BlendMode == BlendMode.Transparent || data.BlendMode == BlendMode.Fade)
                 {
                     shader = "Unlit/Transparent";
                 }
@@ -942,7 +948,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 data.CullMode = doubleSide.HasValue && doubleSide.Value;
 
                 // pbrMetallicRoughness
-                var pbr = material["pbrMetallicRoughness"];
+                var pbr = material["pbrMetallicRoughness"] ?? new JObject();
                 var color = GetColor(pbr, "baseColorFactor");
                 data.MainColor = color;
                 var baseColorTexture = pbr["baseColorTexture"];
@@ -1078,7 +1084,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         /// <summary>
-        /// Builds materials straight from VRM materialProperties when their shader exists.
+        /// Builds materials straight from VRM materialProperties when all their shaders exist;
+        /// otherwise the glTF materials take their place.
         /// </summary>
         public void ReadVRM(VRMChunk vrmChunk, VRMParserCore core, HEOTextureListReader textures)
         {
@@ -1089,11 +1096,15 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 if (Shader.Find(shaderName) == null)
                 {
                     Debug.LogWarning($"Shader not found: {shaderName}, Use default shader.");
-                    // When a shader is missing, all glTF materials are read again and Setup
-                    // rebuilds the material list. Setup replaces _materials, so results added
-                    // earlier in this loop are dropped from it.
+                    // When a shader is missing, the materials built so far are destroyed, all glTF
+                    // materials are read again and Setup rebuilds the whole list from them.
+                    foreach (var built in _materials)
+                    {
+                        UnityEngine.Object.DestroyImmediate(built);
+                    }
                     ReadVRM(core);
                     Setup(textures);
+                    return;
                 }
                 else
                 {

@@ -325,7 +325,7 @@ namespace AssetGenerator.Tests
 
             Assert.Equal((2450, true, 0.5f), (byName["Cutout"].renderQueue, byName["Cutout"].IsKeywordEnabled("_ALPHATEST_ON"), byName["Cutout"].GetFloat("_Cutoff")));
             Assert.Equal((3000, 3f), (byName["DoubleTransparent"].renderQueue, byName["DoubleTransparent"].GetFloat("_Mode")));
-            Assert.Equal(1, byName["Double"].GetInt("_CullMode"));
+            Assert.Equal(0, byName["Double"].GetInt("_CullMode"));
         }
 
         /// <summary>
@@ -376,6 +376,27 @@ namespace AssetGenerator.Tests
                 .Material("Stone", ShaderType.Standard, stoneColor, scroll: (1.5f, 3f, new[] { new Vector2(0.5f, 0), new Vector2(0, 0.5f) })).F(0, 0)
                 .Material("Glass", ShaderType.Unlit, Color.white));
             Assert.Equal(("Stone", 1.5f, 3f, 2), (scrolled.Name, scrolled.WaitTime, scrolled.ScrollTime, scrolled.StepUVList?.Count));
+        }
+
+        /// <summary>
+        /// Fade materials blend without depth writes, unlit ones on a transparent shader on either side;
+        /// a single-sided material culls back faces.
+        /// </summary>
+        [Fact]
+        public void FadeMaterials_BlendAndSingleSidedCullsBack()
+        {
+            var reader = new HeoWriter(43, header: false).I(3)
+                .Material("Toon", ShaderType.MToon, Color.white, blend: BlendMode.Fade).MToonTail()
+                .Material("Veil", ShaderType.Unlit, Color.white, blend: BlendMode.Fade, doubleSided: true)
+                .Material("Mist", ShaderType.Unlit, Color.white, blend: BlendMode.Fade)
+                .Reader();
+            var materials = new HEOMaterialReader(new HEOVersion(43));
+            materials.Read(reader);
+            materials.Setup(new HEOTextureListReader());
+
+            var m = materials.Materials;
+            Assert.Equal(new[] { "VRM/MToon", "ALVERIX/DalnevikChanDoubleSidedTransparent", "Unlit/Transparent" }, m.Select(x => x.shader.name));
+            Assert.Equal((5, 10, true, 2), (m[0].GetInt("_SrcBlend"), m[0].GetInt("_DstBlend"), m[0].IsKeywordEnabled("_ALPHABLEND_ON"), m[0].GetInt("_CullMode")));
         }
 
         [Fact]
