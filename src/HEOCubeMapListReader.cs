@@ -11,7 +11,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
     public class HEOCubeMapListReader : IDisposable
     {
         public IEnumerable<Cubemap> Cubemaps => _cubemaps;
-        private List<Cubemap> _cubemaps;
+        private List<Cubemap> _cubemaps = new List<Cubemap>();
         private string _sampleTextureFolder;
 
         /// <summary>
@@ -62,6 +62,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     // PNGからピクセルデータを取り出し
                     var pixels = tex.GetPixels();
                     cubemap.SetPixels(pixels, (CubemapFace)k);
+                    UnityEngine.Object.DestroyImmediate(tex);
                 }
 
                 // Apply uploads the pixels set for all six faces in a single call.

@@ -43,7 +43,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 
                 ReadUntilLightmap(reader, dir);
                 
-                ReadUntilCubeMap(reader, dir, version);
+                ReadUntilCubeMap(reader, dir, version).Dispose();
                 
                 ReadUntilTextureSetting(reader, version);
                 
@@ -62,6 +62,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     .ToDictionary(x => string.Format("Material_{0}", x.index), x => x.Item2);
                     
                 if (go != default) GameObject.DestroyImmediate(go);
+                nodeReader.Dispose();
                 return materialMap;
             }
             catch (Exception e)
@@ -109,7 +110,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var textureReader = ReadUntilTexture(reader, dir);
                 var probeReader = ReadUntilProbe(reader, go, dir);
                 var lightmapReader = ReadUntilLightmap(reader, dir);
-                ReadUntilCubeMap(reader, dir, version);
+                ReadUntilCubeMap(reader, dir, version).Dispose();
                 ReadUntilTextureSetting(reader, version);
                 
                 nodeReader = new HEONodeReader(version);

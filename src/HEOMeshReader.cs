@@ -65,9 +65,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         /// <summary>
-        /// A failed mesh is logged and skipped, so later indices shift down; GetMesh(i) then no
-        /// longer matches file index i. The stream position after a failure is whatever ReadMesh
-        /// left.
+        /// A failed mesh is logged and the error is thrown on, since the stream position after it
+        /// is whatever ReadMesh left and later meshes could not be read in step.
         /// </summary>
         private void ReadDefault(BinaryReader reader, int MeshIndex)
         {
@@ -80,10 +79,12 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             catch (ArgumentException e)
             {
                 Debug.LogError($@"Error Index:{MeshIndex}, {e}");
+                throw;
             }
             catch (Exception e)
             {
                 Debug.LogError(e);
+                throw;
             }
         }
 
@@ -119,19 +120,28 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                         var vBytes = BinaryHelper.GetBytesByAccessors(core, pos);
                         var nBytes = BinaryHelper.GetBytesByAccessors(core, normal);
-                        var wBytes = BinaryHelper.GetBytesByAccessors(core, weights);
-                        var jBytes = BinaryHelper.GetBytesByAccessors(core, joints);
 
                         var points = BinaryHelper.ToVector3List(vBytes);
                         var normals = BinaryHelper.ToVector3List(nBytes);
-                        var w = BinaryHelper.ToVector4List(wBytes);
-                        var j = BinaryHelper.ToVector4UShort(jBytes);
 
+                        if (points.Count > 65535)
+                        {
+                            // 32-bit indices; changing the format sets the submesh count back to one.
+                            mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                            mesh.subMeshCount = meshChunk.primitives.Count;
+                        }
                         mesh.SetVertices(points);
                         mesh.SetNormals(normals);
-                        // Skin weights are read with no check on JOINTS_0 or WEIGHTS_0, and joints
-                        // are decoded as unsigned shorts.
-                        mesh.boneWeights = ReadWeights(j, w).ToArray();
+                        // Skin weights only where the primitive has joints, which may be unsigned
+                        // bytes or unsigned shorts.
+                        if (joints != -1)
+                        {
+                            var wBytes = BinaryHelper.GetBytesByAccessors(core, weights);
+                            var jBytes = BinaryHelper.GetBytesByAccessors(core, joints, out _, out var jointType);
+                            var w = BinaryHelper.ToVector4List(wBytes);
+                            var j = GetJoint(jBytes, jointType);
+                            mesh.boneWeights = ReadWeights(j, w).ToArray();
+                        }
 
                         if (attribute.TEXCOORD_0 != -1)
                         {
@@ -147,7 +157,6 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                             mesh.SetUVs(1, uvList);
                         }
 
-                        mesh.RecalculateTangents();
                         mesh.RecalculateBounds();
                     }
 
@@ -159,6 +168,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     materials.Add(primitive.material);
                 }
 
+                // Tangents need the triangles, so they are calculated once every index list is set.
+                mesh.RecalculateTangents();
                 _mesh2Materials.Add(mesh, materials);
             }
         }
@@ -192,8 +203,6 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     mesh.subMeshCount = primitives.Count;
                     foreach (var primitive in primitives)
                     {
-                        ReadBlendShape(core, mesh, primitive);
-
                         var attribute = primitive["attributes"];
                         int offset = 0;
                         if (attribute != null)
@@ -206,6 +215,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                                 offset = pos2Offset[posOffset];
                             }
                         }
+
+                        ReadBlendShape(core, mesh, primitive, offset);
 
                         int indices = primitive["indices"].Value<int>();
                         var triangles = GetIndices(core, indices, offset);
@@ -299,8 +310,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                             }
                         }
 
-                        // Weights are added only when joints exist; mixing skinned and unskinned
-                        // primitives leaves fewer weights than vertices.
+                        // Weights are added only when joints exist; vertices of primitives without
+                        // joints get empty weights, so each weight stays on its own vertex.
                         if (primitiveAttributes.JOINTS_0 != -1)
                         {
                             var weights = BinaryHelper.ToVector4List(BinaryHelper.GetBytesByAccessors(core,
@@ -314,6 +325,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                             var boneWeight =
                                 ReadWeights(joints, weights);
+                            boneWeights.AddRange(new BoneWeight[pos2Offset[pos] - boneWeights.Count]);
                             boneWeights.AddRange(boneWeight);
                         }
 
@@ -329,14 +341,14 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                             if (uvIndex != -1)
                             {
                                 var uvList = BinaryHelper.ToUVList(BinaryHelper.GetBytesByAccessors(core, uvIndex));
-                                // UV lists are appended per channel; a primitive lacking a channel
-                                // that an earlier one had leaves that channel shorter than the
-                                // vertex list.
+                                // UV lists are appended per channel; vertices of primitives lacking
+                                // the channel get zero UVs, so each UV stays on its own vertex.
                                 if (uvLists[i] == null)
                                 {
                                     uvLists[i] = new List<Vector2>();
                                 }
 
+                                uvLists[i].AddRange(new Vector2[pos2Offset[pos] - uvLists[i].Count]);
                                 uvLists[i].AddRange(uvList);
                             }
                         }
@@ -344,15 +356,19 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
             }
 
+            // More than 65535 vertices need 32-bit indices.
+            if (verticesList.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.SetVertices(verticesList);
             mesh.SetNormals(normalsList);
             mesh.SetColors(colorsList);
+            if (boneWeights.Count != 0) boneWeights.AddRange(new BoneWeight[verticesList.Count - boneWeights.Count]);
             mesh.boneWeights = boneWeights.ToArray();
 
             for (int i = 0; i < 8; i++)
             {
                 if (uvLists[i] != null)
                 {
+                    uvLists[i].AddRange(new Vector2[verticesList.Count - uvLists[i].Count]);
                     mesh.SetUVs(i, uvLists[i]);
                 }
             }
@@ -434,9 +450,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
         /// <summary>
         /// Blend shapes need both targets and extras.targetNames with matching lengths; otherwise
-        /// the primitive adds none.
+        /// the primitive adds none. The deltas go to the primitive's vertices, which start at
+        /// offset in the merged vertex list; the other vertices get zero deltas.
         /// </summary>
-        private void ReadBlendShape(VRMParserCore core, Mesh mesh, JToken primitive)
+        private void ReadBlendShape(VRMParserCore core, Mesh mesh, JToken primitive, int offset)
         {
             if (primitive["targets"] == null) return;
             if (primitive["extras"] == null) return;
@@ -457,16 +474,18 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     var vBytes = BinaryHelper.GetBytesByAccessors(core, target.POSITION);
                     var nBytes = BinaryHelper.GetBytesByAccessors(core, target.NORMAL);
 
-                    var points = BinaryHelper.ToVector3List(vBytes);
-                    var normals = BinaryHelper.ToVector3List(nBytes);
-                    Vector3[] tangents = new Vector3[points.Count];
-                    for (int j = 0; j < points.Count; j++)
+                    var points = new Vector3[mesh.vertexCount];
+                    var normals = new Vector3[mesh.vertexCount];
+                    BinaryHelper.ToVector3List(vBytes).CopyTo(points, offset);
+                    BinaryHelper.ToVector3List(nBytes).CopyTo(normals, offset);
+                    Vector3[] tangents = new Vector3[points.Length];
+                    for (int j = 0; j < points.Length; j++)
                     {
                         tangents[j] = Vector3.zero;
                     }
 
                     // The frame goes in at full weight, 100, with zero tangent deltas.
-                    mesh.AddBlendShapeFrame(bsName, 100, points.ToArray(), normals.ToArray(), tangents);
+                    mesh.AddBlendShapeFrame(bsName, 100, points, normals, tangents);
                 }
             }
         }

@@ -201,7 +201,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 dataOffset += nodeData.Name.Length + 1;
                 nodeData.LocalPositionDataOffet = dataOffset;
                 nodeData.LocalRotationDataOffset = dataOffset + 12;
-                nodeData.LocalScaleDataOffset = dataOffset + 16;
+                nodeData.LocalScaleDataOffset = dataOffset + 28;
 
                 go.name = nodeData.Name;
 
