@@ -178,14 +178,16 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             {
                 public int POSITION;
                 public int NORMAL;
-                public int JOINTS_0;
-                public int WEIGHTS_0;
                 /// <summary>
-                /// -1 marks a missing UV set so the ShouldSerialize methods below leave it out of
-                /// the JSON.
+                /// -1 marks missing skin data or a missing UV set so the ShouldSerialize methods
+                /// below leave it out of the JSON.
                 /// </summary>
+                public int JOINTS_0 = -1;
+                public int WEIGHTS_0 = -1;
                 public int TEXCOORD_0 = -1;
                 public int TEXCOORD_1 = -1;
+                public bool ShouldSerializeJOINTS_0() { return JOINTS_0 != -1; }
+                public bool ShouldSerializeWEIGHTS_0() { return WEIGHTS_0 != -1; }
                 public bool ShouldSerializeTEXCOORD_0() { return TEXCOORD_0 != -1; }
                 public bool ShouldSerializeTEXCOORD_1() { return TEXCOORD_1 != -1; }
             }
