@@ -105,7 +105,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                 go = new GameObject("ScenePreview");
                 
-                // Read Util Materials and Build
+                // Read Until Materials and Build
                 var dir = Path.GetDirectoryName(path);
                 var textureReader = ReadUntilTexture(reader, dir);
                 var probeReader = ReadUntilProbe(reader, go, dir);
@@ -153,36 +153,35 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             _ = new string(reader.ReadChars(4));
             var value = reader.ReadInt32();
             _ = reader.ReadInt32();
-            var version = new HEOVersion(value);
-            return version;
+            return new HEOVersion(value);
         }
 
         private HEOTextureListReader ReadUntilTexture(BinaryReader reader, string directory)
         {
-            var reading = new HEOTextureListReader();
-            reading.Read(reader, directory);
-            return reading;
+            var textureReader = new HEOTextureListReader();
+            textureReader.Read(reader, directory);
+            return textureReader;
         }
         
-        private HEOProbeInfoReader ReadUntilProbe(BinaryReader reader, GameObject go, string directory)
+        private HEOProbeInfoReader ReadUntilProbe(BinaryReader reader, GameObject root, string directory)
         {
-            var reading = new HEOProbeInfoReader();
-            reading.Read(reader, go, directory);
-            return reading;
+            var probeReader = new HEOProbeInfoReader();
+            probeReader.Read(reader, root, directory);
+            return probeReader;
         }
 
         private HEOLightMapReader ReadUntilLightmap(BinaryReader reader, string directory)
         {
-            var reading = new HEOLightMapReader();
-            reading.Read(reader, directory);
-            return reading;
+            var lightmapReader = new HEOLightMapReader();
+            lightmapReader.Read(reader, directory);
+            return lightmapReader;
         }
 
         private HEOCubeMapListReader ReadUntilCubeMap(BinaryReader reader, string directory, HEOVersion version)
         {
-            var reading = new HEOCubeMapListReader();
-            reading.Read(reader, directory, version);
-            return reading;
+            var cubeMapReader = new HEOCubeMapListReader();
+            cubeMapReader.Read(reader, directory, version);
+            return cubeMapReader;
         }
 
         /// <summary>
@@ -233,9 +232,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         private HEOMaterialReader ReadUntilMaterial(BinaryReader reader, HEOVersion version){
-            var materialRed = new HEOMaterialReader(version);
-            materialRed.Read(reader);
-            return materialRed;
+            var materialReader = new HEOMaterialReader(version);
+            materialReader.Read(reader);
+            return materialReader;
         }
     }
 }
