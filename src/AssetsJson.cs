@@ -66,28 +66,28 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     .ToDictionary(x => ShaderUtil.GetPropertyName(mat.shader, x), x => ShaderUtil.GetPropertyType(mat.shader, x));
                 foreach (var kv in vectorProperties)
                 {
-                    var name = kv.Key;
+                    var propertyName = kv.Key;
                     // Properties the current shader lacks are skipped rather than created.
-                    if (!mat.HasProperty(name)) continue;
+                    if (!mat.HasProperty(propertyName)) continue;
 
                     // A vector keyed by a texture name holds its transform as offset then scale;
                     // Unity's "_ST" vector wants scale then offset. For example [0.5, 0, 2, 2]
                     // becomes (2, 2, 0.5, 0).
-                    if (propertyNameList.Contains(name))
+                    if (propertyNameList.Contains(propertyName))
                     {
-                        name = name + "_ST";
-                        mat.SetVector(name, new Vector4(kv.Value[2], kv.Value[3], kv.Value[0], kv.Value[1]));
+                        propertyName = propertyName + "_ST";
+                        mat.SetVector(propertyName, new Vector4(kv.Value[2], kv.Value[3], kv.Value[0], kv.Value[1]));
                     }
                     else
                     {
                         // Only Color and Vector properties take a vector; float or range
                         // properties with the same name are left alone. Every stored vector must
                         // hold at least four values.
-                        if (propertyNameAndTypeDict.TryGetValue(name, out var type))
+                        if (propertyNameAndTypeDict.TryGetValue(propertyName, out var type))
                         {
                             if (type == ShaderUtil.ShaderPropertyType.Color || type == ShaderUtil.ShaderPropertyType.Vector)
                             {
-                                mat.SetVector(name, new Vector4(kv.Value[0], kv.Value[1], kv.Value[2], kv.Value[3]));
+                                mat.SetVector(propertyName, new Vector4(kv.Value[0], kv.Value[1], kv.Value[2], kv.Value[3]));
                             }
                         }
                     }
@@ -114,7 +114,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     mat.DisableKeyword("_ALPHATEST_ON");
                     mat.DisableKeyword("_ALPHABLEND_ON");
                     mat.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                    mat.renderQueue = 2000;
+                    mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
                     break;
 
                 // "Cutout" and "TransparentCutout" produce the same settings.
@@ -126,7 +126,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     mat.EnableKeyword("_ALPHATEST_ON");
                     mat.DisableKeyword("_ALPHABLEND_ON");
                     mat.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                    mat.renderQueue = 2450;
+                    mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.AlphaTest;
                     break;
 
                 case "Transparent":
@@ -137,7 +137,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     mat.DisableKeyword("_ALPHATEST_ON");
                     mat.EnableKeyword("_ALPHABLEND_ON");
                     mat.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                    mat.renderQueue = 3000;
+                    mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
                     break;
 
                 case "TransparentCutout":
@@ -148,7 +148,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     mat.EnableKeyword("_ALPHATEST_ON");
                     mat.DisableKeyword("_ALPHABLEND_ON");
                     mat.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                    mat.renderQueue = 2450;
+                    mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.AlphaTest;
                     break;
 
                 default:
@@ -266,7 +266,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         public int skin = -1;
         public int[] children = new int[] { };
 
-        public Vector3 Transform => new Vector3(translation[0], translation[1], translation[2]);
+        public Vector3 Translation => new Vector3(translation[0], translation[1], translation[2]);
 
         public Quaternion Rotation => new Quaternion(rotation[0], rotation[1], rotation[2], rotation[3]);
         public Vector3 Scale => new Vector3(scale[0], scale[1], scale[2]);

@@ -82,7 +82,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             public int ReflectionProbeIndex = -1;
             public int SkinIndex;
 
-            public long LocalPositionDataOffet;
+            public long LocalPositionDataOffset;
             public long LocalRotationDataOffset;
             public long LocalScaleDataOffset;
 
@@ -176,8 +176,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             _nodes = new List<NodeData>();
             var goes = new List<GameObject>();
             _goes = goes;
-            var geoCount = reader.ReadInt32();
-            for (var i = 0; i < geoCount; i++)
+            var nodeCount = reader.ReadInt32();
+            for (var i = 0; i < nodeCount; i++)
             {
                 GameObject go = new GameObject();
                 goes.Add(go);
@@ -199,7 +199,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 // The name is counted as one byte per character plus its terminator, so the
                 // offsets below point just past the string, where the position vector begins.
                 dataOffset += nodeData.Name.Length + 1;
-                nodeData.LocalPositionDataOffet = dataOffset;
+                nodeData.LocalPositionDataOffset = dataOffset;
                 nodeData.LocalRotationDataOffset = dataOffset + 12;
                 nodeData.LocalScaleDataOffset = dataOffset + 28;
 
@@ -321,11 +321,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     // The stream stores the axis one higher than Unity's capsule direction (0 = X,
                     // 1 = Y, 2 = Z). For example, a stored 2.0 becomes 1, the Y axis.
                     nodeData.Collider.CapsuleDirection = (int) (reader.ReadSingle() - 1f);
-                    var cap = go.AddComponent<CapsuleCollider>();
-                    cap.center = nodeData.Collider.Center;
-                    cap.radius = nodeData.Collider.Radius;
-                    cap.height = nodeData.Collider.Height;
-                    cap.direction = nodeData.Collider.CapsuleDirection;
+                    var capsuleCollider = go.AddComponent<CapsuleCollider>();
+                    capsuleCollider.center = nodeData.Collider.Center;
+                    capsuleCollider.radius = nodeData.Collider.Radius;
+                    capsuleCollider.height = nodeData.Collider.Height;
+                    capsuleCollider.direction = nodeData.Collider.CapsuleDirection;
                 }
                 else if (colliderShape == HEOColliderShape.Cylinder)
                 {
@@ -348,20 +348,20 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     nodeData.Collider.Height = reader.ReadSingle();
                     nodeData.Collider.CapsuleDirection = (int) (reader.ReadSingle() - 1f);
 
-                    var cap = go.AddComponent<CapsuleCollider>();
-                    cap.center = nodeData.Collider.Center;
-                    cap.radius = nodeData.Collider.Radius;
-                    cap.height = nodeData.Collider.Height;
-                    cap.direction = nodeData.Collider.CapsuleDirection;
+                    var capsuleCollider = go.AddComponent<CapsuleCollider>();
+                    capsuleCollider.center = nodeData.Collider.Center;
+                    capsuleCollider.radius = nodeData.Collider.Radius;
+                    capsuleCollider.height = nodeData.Collider.Height;
+                    capsuleCollider.direction = nodeData.Collider.CapsuleDirection;
                 }
 
                 var existsAnimation = reader.ReadInt32() == 1;
                 if (existsAnimation)
                 {
-                    var rotationSec = reader.ReadVector3();
-                    nodeData.Animation.RotatePerSec = rotationSec;
+                    var rotatePerSec = reader.ReadVector3();
+                    nodeData.Animation.RotatePerSec = rotatePerSec;
 
-                    EventBridge.RequestHEOAnimation(go, rotationSec);
+                    EventBridge.RequestHEOAnimation(go, rotatePerSec);
                 }
 
                 // This int is read and discarded to keep the stream aligned.
@@ -439,23 +439,23 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         {
             // All reflection probes are placed under the first node's object, so this needs at
             // least one node.
-            var go = _goes[0];
+            var probeParent = _goes[0];
 
-            foreach (var go2 in probes.ReflectionProbes)
+            foreach (var probe in probes.ReflectionProbes)
             {
-                go2.transform.SetParent(go.transform);
+                probe.transform.SetParent(probeParent.transform);
             }
 
             for (var i = 0; i < _nodes.Count; i++)
             {
                 var nodeData = _nodes[i];
-                var go2 = _goes[i];
+                var go = _goes[i];
 
                 // Only nodes that reference a probe and already have a MeshRenderer are switched
                 // to light-probe GI.
-                if (nodeData.ReflectionProbeIndex != -1 && go2.TryGetComponent(out MeshRenderer meshRenderer))
+                if (nodeData.ReflectionProbeIndex != -1 && go.TryGetComponent(out MeshRenderer meshRenderer))
                 {
-                    go2.isStatic = true;
+                    go.isStatic = true;
                     meshRenderer.receiveGI = ReceiveGI.LightProbes;
                 }
             }
@@ -468,7 +468,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var nodes = new List<NodeData>();
             var goes = new List<GameObject>();
             // Each key is a child node index, and its value is the parent's node index.
-            var childrenIndices = new Dictionary<int, int>();
+            var parentIndices = new Dictionary<int, int>();
             _bones = new Dictionary<int, List<int>>();
             _nodes = nodes;
             _goes = goes;
@@ -486,7 +486,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var nodeData = new NodeData
                 {
                     Name = data.name,
-                    LocalPosition = data.Transform,
+                    LocalPosition = data.Translation,
                     LocalRotation = data.Rotation,
                     LocalScale = data.Scale,
                     MeshIndex = data.mesh,
@@ -501,8 +501,8 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 // If a node is listed as a child more than once, the first parent seen is kept.
                 foreach (var child in data.children)
                 {
-                    if (!childrenIndices.ContainsKey(child))
-                        childrenIndices.Add(child, index);
+                    if (!parentIndices.ContainsKey(child))
+                        parentIndices.Add(child, index);
                 }
 
                 index++;
@@ -510,20 +510,19 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             }
 
             // リストの列挙時に変更できないので、別のリストを作成する
-            var keys1 = new List<int>(childrenIndices.Keys);
-            foreach (var key in keys1)
+            var childIndices = new List<int>(parentIndices.Keys);
+            foreach (var key in childIndices)
             {
-                var parent = childrenIndices[key];
-                _nodes[key].ParentNodeIndex = parent;
+                _nodes[key].ParentNodeIndex = parentIndices[key];
             }
 
             // Without a skins array this returns early, so ReadHumanoid is not reached and no
             // avatar is built later.
-            if (!(json.GetProperty("skins") is JArray jarr))
+            if (!(json.GetProperty("skins") is JArray skins))
                 return;
             
             var i = 0;
-            foreach (var jt in jarr)
+            foreach (var jt in skins)
             {
                 List<int> boneList = new List<int>();
                 _bones.Add(i, boneList);
@@ -539,8 +538,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var skeleton = jt["skeleton"];
                 if (skeleton != null)
                 {
-                    var skeletonValue = skeleton.Value<int>();
-                    _skinRoot.Add(i, skeletonValue);
+                    _skinRoot.Add(i, skeleton.Value<int>());
                 }
 
                 i++;
@@ -555,11 +553,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             if (extensions == null)
                 return;
 
-            var vrmChunk = extensions["VRM"];
-            if (vrmChunk == null)
+            var vrmExtension = extensions["VRM"];
+            if (vrmExtension == null)
                 return;
 
-            var humanoidToken = vrmChunk["humanoid"];
+            var humanoidToken = vrmExtension["humanoid"];
             if (humanoidToken == null)
                 return;
 
@@ -596,15 +594,15 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var nodeData = _nodes[i];
                 var go = _goes[i];
 
-                var parent = nodeData.ParentNodeIndex;
-                if (parent == -1)
+                var parentIndex = nodeData.ParentNodeIndex;
+                if (parentIndex == -1)
                 {
                     go.transform.SetParent(parentObject.transform);
                 }
                 else
                 {
-                    var parent1 = _goes[parent];
-                    go.transform.SetParent(parent1.transform);
+                    var parent = _goes[parentIndex];
+                    go.transform.SetParent(parent.transform);
                 }
 
 
@@ -693,15 +691,13 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             static SkeletonBone UnityTransformToUnitySkeletonBone(Transform bone)
             {
-                var skeletonBone = new SkeletonBone
+                return new SkeletonBone
                 {
                     name = bone.name,
                     position = bone.transform.localPosition,
                     rotation = bone.transform.localRotation,
                     scale = bone.transform.localScale,
                 };
-
-                return skeletonBone;
             }
         }
 
@@ -712,10 +708,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         private void SetRenderer(GameObject parentObject)
         {
             var renderers = parentObject.GetComponentsInChildren<SkinnedMeshRenderer>();
-            var skinCount = 0;
+            var skinIndex = 0;
             foreach (var skinnedMeshRenderer in renderers)
             {
-                if (_skinRoot.TryGetValue(skinCount, out var skinRootIndex))
+                if (_skinRoot.TryGetValue(skinIndex, out var skinRootIndex))
                 {
                     skinnedMeshRenderer.rootBone = _goes[skinRootIndex].transform;
                 }
@@ -725,10 +721,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
 
                 // The loop stops once there are more skinned renderers than skins in the JSON.
-                if (_bones.Count <= skinCount)
+                if (_bones.Count <= skinIndex)
                     break;
 
-                var bones = _bones[skinCount];
+                var bones = _bones[skinIndex];
                 // 1つでもウェイトがあるジョイントを書き出しておく
                 var boneWeights = skinnedMeshRenderer.sharedMesh.boneWeights;
                 // A renderer whose mesh has no weights is skipped without consuming a skin index,
@@ -736,9 +732,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 if (boneWeights is null || boneWeights.Length == 0)
                     continue;
 
-                skinCount++;
+                skinIndex++;
                 List<Transform> boneTransforms = new List<Transform>();
-                List<Matrix4x4> boneMatrix = new List<Matrix4x4>();
+                List<Matrix4x4> bindPoses = new List<Matrix4x4>();
                 var root = _goes[skinRootIndex].transform;
                 foreach (var boneIndex in bones)
                 {
@@ -748,13 +744,13 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     var matrix = tr.worldToLocalMatrix * skinnedMeshRenderer.transform.localToWorldMatrix;
 
                     boneTransforms.Add(tr);
-                    boneMatrix.Add(matrix);
+                    bindPoses.Add(matrix);
                 }
 
                 skinnedMeshRenderer.bones = boneTransforms.ToArray();
                 // This writes to the shared mesh, so every renderer that uses this mesh sees these
                 // bind poses.
-                skinnedMeshRenderer.sharedMesh.bindposes = boneMatrix.ToArray();
+                skinnedMeshRenderer.sharedMesh.bindposes = bindPoses.ToArray();
             }
         }
 
@@ -841,9 +837,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <summary>
         /// This returns defaultValue, which is -1 unless given, when the property is absent.
         /// </summary>
-        private static int TryGetJsonInt(JToken token, string p, int defaultValue = -1)
+        private static int TryGetJsonInt(JToken token, string propertyName, int defaultValue = -1)
         {
-            var jtoken = token[p];
+            var jtoken = token[propertyName];
             return jtoken == null ? defaultValue : jtoken.Value<int>();
         }
     }
