@@ -241,7 +241,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             // With 65536 vertices or fewer, every index fits in a ushort (highest index 65535), so
             // the indices are 2 bytes each. Above that they are 4 bytes. The writer must apply the
             // same threshold.
-            var vertexFormat16Bit = vertexCount <= 65536;
+            var indices16Bit = vertexCount <= 65536;
 
             var subMeshCount = reader.ReadInt32();
             mesh.subMeshCount = subMeshCount;
@@ -254,7 +254,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 for (int index = 0; index < indicesCount; index++)
                 {
                     int vertexIndex;
-                    if (vertexFormat16Bit)
+                    if (indices16Bit)
                     {
                         vertexIndex = reader.ReadUInt16();
                     }
@@ -287,27 +287,27 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             // The buffers are sized to the total vertex count. Attributes are copied into them at
             // the same running offset, so every attribute lines up with its vertex.
-            var maxVertexCount = 0;
+            var totalVertexCount = 0;
             for (var i = 0; i < dracoSubMeshList.Count; i++)
             {
                 var dracoSubMesh = dracoSubMeshList[i];
                 if(dracoSubMesh == null || dracoSubMesh.subMeshCount != 1){
                     continue;
                 }
-                maxVertexCount += dracoSubMesh.vertices.Count();
+                totalVertexCount += dracoSubMesh.vertices.Count();
             }
             // If every entry is skipped or empty, this throws rather than building a mesh with
             // nothing in it.
-            if(maxVertexCount == 0){
+            if(totalVertexCount == 0){
                 throw new InvalidOperationException("No vertices in draco sub meshes.");
             }
 
-            var meshVertices = new NativeArray<Vector3>(maxVertexCount, Allocator.Temp);
-            var meshNormals = new NativeArray<Vector3>(maxVertexCount, Allocator.Temp);
-            var meshTangents = new NativeArray<Vector4>(maxVertexCount, Allocator.Temp);
+            var meshVertices = new NativeArray<Vector3>(totalVertexCount, Allocator.Temp);
+            var meshNormals = new NativeArray<Vector3>(totalVertexCount, Allocator.Temp);
+            var meshTangents = new NativeArray<Vector4>(totalVertexCount, Allocator.Temp);
 
-            var meshUv = new NativeArray<Vector2>(maxVertexCount, Allocator.Temp);
-            var meshUv2 = new NativeArray<Vector2>(maxVertexCount, Allocator.Temp);
+            var meshUv = new NativeArray<Vector2>(totalVertexCount, Allocator.Temp);
+            var meshUv2 = new NativeArray<Vector2>(totalVertexCount, Allocator.Temp);
 
             var vertexCount = 0;
             for (var i = 0; i < dracoSubMeshList.Count; i++)
@@ -333,7 +333,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 vertexCount += dracoSubMesh.vertices.Count();
             }
 
-            if (maxVertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            if (totalVertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             // ToArray copies the data out first. The Temp buffers can then be disposed before the
             // index pass.
             mesh.SetVertices(meshVertices.ToArray());
@@ -377,7 +377,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
         public static async Task<(Mesh, List<int>)> ReadDracoMesh(this BinaryReader reader)
         {
-            var materialIndexs = new List<int>();
+            var materialIndices = new List<int>();
             var submeshCount = reader.ReadInt32();
 
             var dracoSubMeshList = new List<Mesh>();
@@ -406,7 +406,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
 
                 var materialIndex = reader.ReadInt32();
-                materialIndexs.Add(materialIndex);
+                materialIndices.Add(materialIndex);
                 subIndex++;
             }
 
@@ -417,7 +417,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var min = reader.ReadVector3();
             var max = reader.ReadVector3();
 
-            return (mesh, materialIndexs);
+            return (mesh, materialIndices);
         }
 
         /// <summary>
@@ -433,11 +433,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             return new Vector4(x, y, z, w);
         }
 
-        public static Mesh ReadMesh(this BinaryReader reader, out List<int> materialIndexs)
+        public static Mesh ReadMesh(this BinaryReader reader, out List<int> materialIndices)
         {
             var mesh = new Mesh();
 
-            materialIndexs = new List<int>();
+            materialIndices = new List<int>();
 
             // Layout: vertex count, six attribute flags, interleaved vertices, bounds, submeshes,
             // then blend shapes.
@@ -495,7 +495,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             mesh.SetUVs(0, uv1Array);
             mesh.SetUVs(1, uv2Array);
 
-            var vertexFormat16Bit = vertexCount <= 65536;
+            var indices16Bit = vertexCount <= 65536;
 
             int subMeshCount = reader.ReadInt32();
             mesh.subMeshCount = subMeshCount;
@@ -507,13 +507,13 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 // Each submesh record begins with its material index, then the index count, then
                 // the indices.
                 var materialIndex = reader.ReadInt32();
-                materialIndexs.Add(materialIndex);
+                materialIndices.Add(materialIndex);
 
-                var subVertexCount = reader.ReadInt32();
-                for (int index = 0; index < subVertexCount; index++)
+                var indicesCount = reader.ReadInt32();
+                for (int index = 0; index < indicesCount; index++)
                 {
                     int vertexIndex;
-                    if (vertexFormat16Bit)
+                    if (indices16Bit)
                     {
                         vertexIndex = reader.ReadUInt16();
                     }
@@ -587,11 +587,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             var accessorByteOffset = accessor.byteOffset;
             var accessorCount = accessor.count;
             type = accessor.type;
-            var compTypeNum = accessor.componentType;
-            compType = (WebComponentType)compTypeNum;
+            compType = (WebComponentType)accessor.componentType;
             // Size in bytes = count × components × component size. Example: 10 VEC3 floats give 10
             // × 3 × 4 = 120. An unknown type or component type gives 0 and an empty result.
-            var accessorBufferSize = accessorCount * TypeLength(type) * ComponentTypeLength(compType);
+            var accessorBufferSize = accessorCount * ComponentCount(type) * ComponentTypeLength(compType);
 
             var bufferView = (jsonChunk.GetProperty("bufferViews") as JArray)[bufferViewIndex];
             var bufferViewByteOffset = bufferView["byteOffset"]?.Value<int>() ?? 0;
@@ -652,11 +651,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         }
 
         /// <summary>
-        /// Convert type name to byte length.
+        /// Convert type name to the number of components per element.
         /// </summary>
         /// <param name="type"></param>
         /// <returns></returns>
-        private static int TypeLength(string type)
+        private static int ComponentCount(string type)
         {
             // Gives the number of components per element, not bytes. Unknown types return 0.
             switch (type)
@@ -734,14 +733,14 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             // end.
             if (type == WebComponentType.UnsignedShort)
             {
-                var colorFloats = bytes.ToUInt16List();
+                var colorShorts = bytes.ToUInt16List();
                 var colors = new List<Color>();
-                for (var i = 0; i < colorFloats.Count; i += 4)
+                for (var i = 0; i < colorShorts.Count; i += 4)
                 {
-                    var r = colorFloats[i] / (float)ushort.MaxValue;
-                    var g = colorFloats[i + 1] / (float)ushort.MaxValue;
-                    var b = colorFloats[i + 2] / (float)ushort.MaxValue;
-                    var a = colorFloats[i + 3] / (float)ushort.MaxValue;
+                    var r = colorShorts[i] / (float)ushort.MaxValue;
+                    var g = colorShorts[i + 1] / (float)ushort.MaxValue;
+                    var b = colorShorts[i + 2] / (float)ushort.MaxValue;
+                    var a = colorShorts[i + 3] / (float)ushort.MaxValue;
                     colors.Add(new Color(r, g, b, a));
                 }
                 return colors;
@@ -812,7 +811,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <summary>
         /// Convert bytes to vector4 list.
         /// This format is 4byte float.
-        /// e.g. [ [x, y, z, w], [x, y, z, w], ....] => [Vecor4(x, y, z, w), ....]
+        /// e.g. [ [x, y, z, w], [x, y, z, w], ....] => [Vector4(x, y, z, w), ....]
         /// </summary>
         /// <param name="bytes"></param>
         /// <returns></returns>
@@ -859,7 +858,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// Convert bytes to unsigned int list
         ///
         /// This format is 4byte int.
-        /// This formate is unsigned.
+        /// This format is unsigned.
         /// </summary>
         /// <param name="bytes"></param>
         /// <returns></returns>
