@@ -15,7 +15,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
     public class HEOMaterialReader : IDisposable
     {
         private readonly HEOVersion _version;
-        private List<MaterialData> _materiaDatas;
+        private List<MaterialData> _materialDatas;
         private List<Material> _materials = new List<Material>();
         /// <summary>
         /// Holds the data of materials whose WaitTime is above zero, keyed by their positions counted
@@ -50,7 +50,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <summary>
         /// Valid only after Read or ReadVRM(core) has filled the data list.
         /// </summary>
-        public Int32 MaterialCount => _materiaDatas.Count;
+        public Int32 MaterialCount => _materialDatas.Count;
         public List<Material> Materials => _materials;
 
         public HEOMaterialReader(HEOVersion version)
@@ -64,7 +64,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         public void Read(BinaryReader reader)
         {
-            _materiaDatas = new List<MaterialData>();
+            _materialDatas = new List<MaterialData>();
             // The count comes first and is trusted as is. A count of zero leaves an empty list, so
             // Setup creates nothing.
             var count = reader.ReadInt32();
@@ -88,11 +88,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                 // The entry is added before the optional fields are read, and those fields are
                 // filled in on the same object afterwards.
-                _materiaDatas.Add(data);
+                _materialDatas.Add(data);
 
-                // A fourth texture index exists only for AutodeskInteractive and for type value 0.
+                // A fourth texture index exists only for AutodeskInteractive and for Standard.
                 // Setup uses the same test, so the two places must stay in step.
-                if (data.Type == ShaderType.AutodeskInteractive || (Int32)data.Type == 0)
+                if (data.Type == ShaderType.AutodeskInteractive || data.Type == ShaderType.Standard)
                 {
                     data.TextureIndex3 = reader.ReadInt32();
                 }
@@ -302,7 +302,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var name = reader.ReadNullTerminatedString();
 
                 // Value
-                var color = reader.ReadVector4();
+                var value = reader.ReadVector4();
             }
 
             // Int Number
@@ -315,7 +315,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var name = reader.ReadNullTerminatedString();
 
                 // Value
-                var color = reader.ReadInt32();
+                var value = reader.ReadInt32();
             }
 
             // Float Number
@@ -352,7 +352,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var name = reader.ReadNullTerminatedString();
 
                 // Offset
-                var color = reader.ReadVector2();
+                var value = reader.ReadVector2();
             }
 
             // Texture Scale Number
@@ -365,7 +365,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var name = reader.ReadNullTerminatedString();
 
                 // Scale
-                var color = reader.ReadVector2();
+                var value = reader.ReadVector2();
             }
 
             // Texture Index Number
@@ -378,7 +378,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var name = reader.ReadNullTerminatedString();
 
                 // Index
-                var color = reader.ReadInt32();
+                var value = reader.ReadInt32();
             }
 
             // The tag group exists only after Version41. Reading it from older files would consume
@@ -395,7 +395,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     var name = reader.ReadNullTerminatedString();
 
                     // Value
-                    var color = reader.ReadInt32();
+                    var value = reader.ReadInt32();
                 }
             }
         }
@@ -421,8 +421,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 // The properties are applied to a temporary material. A copy of it is kept and the
                 // temporary one is destroyed at once, so only the copy stays alive.
                 var originalMat = new Material(shader);
-                var mat = originalMat;
-                vrm.SetMaterial(mat, textures.Textures.ToArray<Texture>());
+                vrm.SetMaterial(originalMat, textures.Textures.ToArray<Texture>());
                 var result = new Material(originalMat);
                 UnityEngine.Object.DestroyImmediate(originalMat);
                 _materials.Add(result);
@@ -438,7 +437,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             _needHEOUVScroller = new Dictionary<Int32, MaterialData>();
             _materials = new List<Material>();
             var count = 0;
-            foreach (var data in _materiaDatas)
+            foreach (var data in _materialDatas)
             {
                 // CreateMaterial returns null for types it does not handle, such as Custom. Such
                 // entries are skipped and do not advance count.
@@ -511,11 +510,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
                 
                 // EmissionColor
-                if ((Int32)data.Type == 0)
+                if (data.Type == ShaderType.Standard)
                 {
                     if (data.EmissionColor != Color.clear)
                     {
-                        // Only type value 0 enables _EMISSION. On the shader used for that type,
+                        // Only Standard enables _EMISSION. On the shader used for that type,
                         // the colour has no effect without the keyword.
                         mat.EnableKeyword("_EMISSION");
 	                    mat.SetColor("_EmissionColor", data.EmissionColor);	                    	
@@ -540,7 +539,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 SetTexture(mat, data.TextureIndex1, _tex1Name, textures);
                 SetTexture(mat, data.TextureIndex2, _tex2Name, textures);
                 // Slot 3 exists only for the same types that read TextureIndex3 in Read.
-                if (data.Type == ShaderType.AutodeskInteractive || (Int32)data.Type == 0)
+                if (data.Type == ShaderType.AutodeskInteractive || data.Type == ShaderType.Standard)
                 {
                     // The property name here is whatever CreateMaterial last assigned to
                     // _tex3Name.
@@ -639,7 +638,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
                 // This runs last, so the keywords reflect the textures that were actually assigned
                 // above.
-                SetKeywork(mat);
+                SetKeywords(mat);
                 // count advances only for materials that were created. It therefore indexes the
                 // material list, not the data list.
                 count++;
@@ -768,11 +767,11 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     return new Material(mToon) { name = name };
 
                 case ShaderType.UTS:
-                    var shadeName = "UnityChanToonShader/Toon_DoubleShadeWithFeather";
-                    var uts = Shader.Find(shadeName);
+                    var utsName = "UnityChanToonShader/Toon_DoubleShadeWithFeather";
+                    var uts = Shader.Find(utsName);
                     if (uts == null)
                     {
-                        throw new ShaderNotFoundException(shadeName);
+                        throw new ShaderNotFoundException(utsName);
                     }
                     _ColorPropertyName = "_BaseColor";
                     _useMaterialColor = true;
@@ -797,18 +796,18 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     return new Material(water) { name = name };
                 
                 case ShaderType.Unlit:
-                    var unlitMaterial = GetUnlitShader(data);
+                    var unlitMaterial = CreateUnlitMaterial(data);
                     unlitMaterial.name = name;
                     return unlitMaterial;
                 
                 case ShaderType.UnlitWF:
                     var unlitWFName = "UnlitWF/WF_UnToon_Opaque";
-                    var unliteWF = Shader.Find(unlitWFName);
-                    if (unliteWF == null)
+                    var unlitWF = Shader.Find(unlitWFName);
+                    if (unlitWF == null)
                     {
                         throw new ShaderNotFoundException(unlitWFName);
                     }
-                    return new Material(unliteWF) { name = name };
+                    return new Material(unlitWF) { name = name };
                 
                 case ShaderType.Fur:
                     var furName = "ALVERIX/Fur";
@@ -832,24 +831,24 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// variants. Single-sided opaque materials use Unlit/Color when they have vertex colours
         /// and Unlit/Texture when they do not.
         /// </summary>
-        private Material GetUnlitShader(MaterialData data)
+        private Material CreateUnlitMaterial(MaterialData data)
         {
-            var shader = string.Empty;
+            var shaderName = string.Empty;
             if (data.CullMode)
             {
                 switch (data.BlendMode)
                 {
                     case BlendMode.Opaque:
-                        shader = "ALVERIX/DalnevikChanDoubleSided";
+                        shaderName = "ALVERIX/DalnevikChanDoubleSided";
                         break;
 
                     case BlendMode.Cutout:
-                        shader = "ALVERIX/DalnevikChanDoubleSidedCutoff";
+                        shaderName = "ALVERIX/DalnevikChanDoubleSidedCutoff";
                         break;
 
                     case BlendMode.Fade:
                     case BlendMode.Transparent:
-                        shader = "ALVERIX/DalnevikChanDoubleSidedTransparent";
+                        shaderName = "ALVERIX/DalnevikChanDoubleSidedTransparent";
                         break;
                 }
             }
@@ -857,29 +856,29 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             {
                 if (data.BlendMode == BlendMode.Transparent || data.BlendMode == BlendMode.Fade)
                 {
-                    shader = "Unlit/Transparent";
+                    shaderName = "Unlit/Transparent";
                 }
                 else if (data.BlendMode == BlendMode.Cutout)
                 {
-                    shader = "Unlit/Transparent Cutout";
+                    shaderName = "Unlit/Transparent Cutout";
                 }
                 else
                 {
                     if (data.UsingVertexColor)
                     {
-                        shader = "Unlit/Color";
+                        shaderName = "Unlit/Color";
                     }
                     else
                     {
-                        shader = "Unlit/Texture";
+                        shaderName = "Unlit/Texture";
                     }
                 }
             }
 
-            var unlit = Shader.Find(shader);
+            var unlit = Shader.Find(shaderName);
             if (unlit == null)
             {
-                throw new ShaderNotFoundException(shader);
+                throw new ShaderNotFoundException(shaderName);
             }
             return new Material(unlit);
         }
@@ -925,7 +924,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         public void ReadVRM(VRMParserCore core)
         {
-            _materiaDatas = new List<MaterialData>();
+            _materialDatas = new List<MaterialData>();
             // This expects a "materials" array to be present.
             foreach (var material in core.GetJSONChunk().GetProperty("materials") as JArray)
             {
@@ -936,12 +935,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 };
 
                 // Name
-                var name = material["name"].Value<String>();
-                data.Name = name;
+                data.Name = material["name"].Value<String>();
 
                 // Blend Mode
-                var blend = GetModeType(material["alphaMode"]);
-                data.BlendMode = blend;
+                data.BlendMode = GetModeType(material["alphaMode"]);
 
                 // Cull Mode
                 var doubleSide = material["doubleSided"]?.Value<Boolean>();
@@ -949,8 +946,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                 // pbrMetallicRoughness
                 var pbr = material["pbrMetallicRoughness"] ?? new JObject();
-                var color = GetColor(pbr, "baseColorFactor");
-                data.MainColor = color;
+                data.MainColor = GetColor(pbr, "baseColorFactor");
                 var baseColorTexture = pbr["baseColorTexture"];
                 if (baseColorTexture != null)
                 {
@@ -979,7 +975,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 var roughness = pbr["roughnessFactor"]?.Value<Single>();
                 data.MetallicFactor = metallic ?? 0;
                 data.RoughnessFactor = roughness ?? 0;
-                _materiaDatas.Add(data);
+                _materialDatas.Add(data);
             }
         }
 
@@ -1012,17 +1008,16 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 materials = null;
                 return false;
             }
-            var mat = vrm["materialProperties"];
-            if (mat == null)
+            var materialProperties = vrm["materialProperties"];
+            if (materialProperties == null)
             {
                 materials = null;
                 return false;
             }
             var mats = new List<MaterialPropertiesVRM>();
-            foreach (var jmat in mat)
+            foreach (var jmat in materialProperties)
             {
-                var use = jmat.ToObject<MaterialPropertiesVRM>();
-                mats.Add(use);
+                mats.Add(jmat.ToObject<MaterialPropertiesVRM>());
             }
             materials = mats.ToArray();
 
@@ -1108,17 +1103,15 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 }
                 else
                 {
-                    var mtoonTest = new Material(Shader.Find(shaderName));
-                    mtoonTest.name = matProp.name;
+                    var result = new Material(Shader.Find(shaderName));
+                    result.name = matProp.name;
                     // The render queue from the file replaces the shader default.
-                    mtoonTest.renderQueue = matProp.renderQueue;
-
-                    var result = mtoonTest;
+                    result.renderQueue = matProp.renderQueue;
 
                     // set floats
-                    foreach (var floatPropery in matProp.floatProperties)
+                    foreach (var floatProperty in matProp.floatProperties)
                     {
-                        result.SetFloat(floatPropery.Key, floatPropery.Value);
+                        result.SetFloat(floatProperty.Key, floatProperty.Value);
                     }
 
                     foreach (var vectorProperty in matProp.vectorProperties)
@@ -1149,7 +1142,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                         var tex = textures.GetTexture(texProp.Value);
                         result.SetTexture(texProp.Key, tex);
                     }
-                    SetKeywork(result);
+                    SetKeywords(result);
 
                     _materials.Add(result);
                 }
@@ -1160,7 +1153,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// Only affects the built-in Standard shader. Its normal-map and metallic-gloss keywords
         /// are made to match whether those textures are actually assigned.
         /// </summary>
-        private void SetKeywork(Material mat)
+        private void SetKeywords(Material mat)
         {
             if (mat.shader.name == "Standard")
             {
