@@ -29,7 +29,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         // Create Animator Controller
         private AnimatorController _animCtrl;
         
-        private readonly GameObject _goes;
+        private readonly GameObject _root;
 
         // 以下固定
         private const string BLEND_SHAPE_TYPE = "blendShape.";
@@ -49,16 +49,16 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         public DecodeHEM(GameObject go)
         {
-            _goes = go;
-            foreach (var transformHeo in go.GetComponentsInChildren<Transform>())
+            _root = go;
+            foreach (var eachTransform in go.GetComponentsInChildren<Transform>())
             {
                 _transformValues.Add(
-                    transformHeo,
+                    eachTransform,
                     new TransformValue()
                     {
-                        Position = transformHeo.localPosition,
-                        Rotation = transformHeo.localRotation,
-                        Scale = transformHeo.localScale,
+                        Position = eachTransform.localPosition,
+                        Rotation = eachTransform.localRotation,
+                        Scale = eachTransform.localScale,
                     });
             }
         }
@@ -108,16 +108,15 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <returns></returns>
         public static List<AnimationClip> GetAnimationClips(string path, Animator anim = default)
         {
-            using var sr = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
+            using var reader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
             var animClips = new List<AnimationClip>();
-            if (sr.ReadNullTerminatedString() == HEAD_FLAG)
+            if (reader.ReadNullTerminatedString() == HEAD_FLAG)
             {
-                sr.ReadInt32();
-                var clipCount = sr.ReadInt32();
+                reader.ReadInt32();
+                var clipCount = reader.ReadInt32();
                 for (var i = 0; i < clipCount; i++)
                 {
-                    var clip = GetClip(GetClipInfo(sr), anim);
-                    animClips.Add(clip);
+                    animClips.Add(GetClip(GetClipInfo(reader), anim));
                 }
             }
             return animClips;
@@ -126,41 +125,41 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <summary>
         /// read HEMD file info
         /// </summary>
-        /// <param name="sr"> file byte reader </param>
+        /// <param name="reader"> file byte reader </param>
         /// <returns> file info data</returns>
-        static HEMFieldInfo GetClipInfo(BinaryReader sr)
+        static HEMFieldInfo GetClipInfo(BinaryReader reader)
         {
             var info = new HEMFieldInfo
             {
-                Name = sr.ReadNullTerminatedString(),
+                Name = reader.ReadNullTerminatedString(),
             };
 
             #region ReadHumaoidBodyBone
             {
-                var bodyCount = sr.ReadInt32();
+                var bodyCount = reader.ReadInt32();
                 for (var j = 0; j < bodyCount; j++)
                 {
                     var bodyData = new HumaoidBodyBoneData
                     {
-                        BodyBones = (HumanBodyBones)sr.ReadInt32()
+                        BodyBones = (HumanBodyBones)reader.ReadInt32()
                     };
                     {
-                        var posCount = sr.ReadInt32();
+                        var posCount = reader.ReadInt32();
                         for (var i = 0; i < posCount; i++)
                         {
-                            var localTime = sr.ReadSingle();
-                            var value = sr.ReadVector3();
+                            var localTime = reader.ReadSingle();
+                            var value = reader.ReadVector3();
                             // Keys are stored in a dictionary by time, so two keys with the same
                             // time in one track make Add throw.
                             bodyData.Positions.Add(localTime, value);
                         }
                     }
                     {
-                        var posCount = sr.ReadInt32();
-                        for (var i = 0; i < posCount; i++)
+                        var rotCount = reader.ReadInt32();
+                        for (var i = 0; i < rotCount; i++)
                         {
-                            var localTime = sr.ReadSingle();
-                            var value = sr.ReadQuaternion();
+                            var localTime = reader.ReadSingle();
+                            var value = reader.ReadQuaternion();
                             bodyData.Rotations.Add(localTime, value);
                         }
                     }
@@ -172,21 +171,20 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             #region ReadHumanoidBlendShape
             {
-                var shapeCount = sr.ReadInt32();
+                var shapeCount = reader.ReadInt32();
                 for (var i = 0; i < shapeCount; i++)
                 {
                     var blendShape = new BlendShapeListData();
-                    var typeName = sr.ReadNullTerminatedString();
-                    blendShape.Name = typeName;
+                    blendShape.Name = reader.ReadNullTerminatedString();
                     
-                    var keyCount = sr.ReadInt32();
+                    var keyCount = reader.ReadInt32();
                     for (var j = 0; j < keyCount; j++)
                     {
-                        var key = sr.ReadSingle();
+                        var time = reader.ReadSingle();
                         // The second float is scaled by 100; for example 0.5 becomes 50, in the 0
                         // to 100 range used for blend shape weights.
-                        var time = sr.ReadSingle() * 100;
-                        blendShape.BlendShapeValues.Add(key, time);
+                        var weight = reader.ReadSingle() * 100;
+                        blendShape.BlendShapeValues.Add(time, weight);
                     }
 
                     info.ShapeList.Add(blendShape);
@@ -196,18 +194,18 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             #region Generic Position Reader
             {
-                var count = sr.TryReadInt32();
+                var count = reader.TryReadInt32();
                 for (var i = 0; i < count; i++)
                 {
                     var data = new GenericVector3Data
                     {
-                        Name = sr.ReadNullTerminatedString()
+                        Name = reader.ReadNullTerminatedString()
                     };
-                    var keyCount = sr.ReadInt32();
+                    var keyCount = reader.ReadInt32();
                     for (var j = 0; j < keyCount; j++)
                     {
-                        var time = sr.ReadSingle();
-                        var value = sr.ReadVector3();
+                        var time = reader.ReadSingle();
+                        var value = reader.ReadVector3();
                         data.Vector3Data.Add(time, value);
                     }
 
@@ -218,18 +216,18 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             #region Generic Rotate Reader
             {
-                var count = sr.TryReadInt32();
+                var count = reader.TryReadInt32();
                 for (var i = 0; i < count; i++)
                 {
                     var data = new GenericQuaternionData
                     {
-                        Name = sr.ReadNullTerminatedString()
+                        Name = reader.ReadNullTerminatedString()
                     };
-                    var keyCount = sr.ReadInt32();
+                    var keyCount = reader.ReadInt32();
                     for (var j = 0; j < keyCount; j++)
                     {
-                        var time = sr.ReadSingle();
-                        var value = sr.ReadQuaternion();
+                        var time = reader.ReadSingle();
+                        var value = reader.ReadQuaternion();
                         data.QuaternionData.Add(time, value);
                     }
 
@@ -240,18 +238,18 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
             #region Generic Scale Reader
             {
-                var count = sr.TryReadInt32();
+                var count = reader.TryReadInt32();
                 for (var i = 0; i < count; i++)
                 {
                     var data = new GenericVector3Data
                     {
-                        Name = sr.ReadNullTerminatedString()
+                        Name = reader.ReadNullTerminatedString()
                     };
-                    var keyCount = sr.ReadInt32();
+                    var keyCount = reader.ReadInt32();
                     for (var j = 0; j < keyCount; j++)
                     {
-                        var time = sr.ReadSingle();
-                        var value = sr.ReadVector3();
+                        var time = reader.ReadSingle();
+                        var value = reader.ReadVector3();
                         data.Vector3Data.Add(time, value);
                     }
 
@@ -271,11 +269,10 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <returns></returns>
         static AnimationClip GetClip(HEMFieldInfo info, Animator anim)
         {
-            var clip = new AnimationClip
+            var baseClip = new AnimationClip
             {
                 name = info.Name
             };
-            var baseClip = clip;
             if (anim != default)
             {
                 var boneName2Humanbone = new Dictionary<string, HumanBodyBones>();
@@ -311,9 +308,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             foreach (var body in info.Bones)
             {
                 var bodyBones = body.BodyBones;
-                var tempBone = anim.GetBoneTransform(bodyBones);
-                if (tempBone == default) continue;
-                var relativePath = GetRelativePath(anim, tempBone);
+                var boneTransform = anim.GetBoneTransform(bodyBones);
+                if (boneTransform == default) continue;
+                var relativePath = GetRelativePath(anim, boneTransform);
                 // Two body-bone entries that resolve to the same transform give the same path, and
                 // Add then throws.
                 boneName2Humanbone.Add(relativePath, bodyBones);
@@ -329,7 +326,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                     // The key offset is added to the bone's rest position and then rotated by its
                     // rest rotation. For example, an offset of (0,1,0) with rest position (0,0,0)
                     // and identity rotation gives (0,1,0).
-                    var value = tempBone.localRotation * (v.Value + tempBone.localPosition);
+                    var value = boneTransform.localRotation * (v.Value + boneTransform.localPosition);
                     pos.Vector3Data.Add(v.Key, value);
                 }
 
@@ -341,8 +338,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                         continue;
                     }
 
-                    var value = tempBone.localRotation * v.Value;
-                    rot.QuaternionData.Add(v.Key, value);
+                    rot.QuaternionData.Add(v.Key, boneTransform.localRotation * v.Value);
                 }
             }
         }
@@ -449,21 +445,21 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// </summary>
         static string GetRelativePath(Animator anim, Transform child)
         {
-            var effectTr = child;
-            var effectTrPath = "";
-            while (effectTr != anim.transform)
+            var current = child;
+            var path = "";
+            while (current != anim.transform)
             {
-                if (effectTrPath == "")
+                if (path == "")
                 {
-                    effectTrPath = effectTr.name;
+                    path = current.name;
                 }
                 else
                 {
-                    effectTrPath = effectTr.name + "/" + effectTrPath;//根から対象ボーンまでの相対パスを決定します。
+                    path = current.name + "/" + path;//根から対象ボーンまでの相対パスを決定します。
                 }
-                effectTr = effectTr.parent;
+                current = current.parent;
             }
-            return effectTrPath;
+            return path;
         }
 
         /// <summary>
@@ -519,9 +515,9 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 GameObject.DestroyImmediate(_animCtrl);
             }
 
-            if (_goes)
+            if (_root)
             {
-                foreach (var eachTransform in _goes.GetComponentsInChildren<Transform>())
+                foreach (var eachTransform in _root.GetComponentsInChildren<Transform>())
                 {
                     var eachTransformValue = _transformValues[eachTransform];
                     eachTransform.localPosition = eachTransformValue.Position;
