@@ -162,7 +162,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                     var triangles = GetIndices(core, primitive.indices, 0);
                     // Each triangle's winding is reversed here.
-                    triangles = InversTriangle(triangles);
+                    triangles = InvertTriangles(triangles);
                     mesh.SetIndices(triangles, MeshTopology.Triangles, subMeshIndex);
                     subMeshIndex++;
                     materials.Add(primitive.material);
@@ -187,8 +187,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             foreach (var meshChunk in meshChunks)
             {
                 var mesh = new Mesh();
-                string name = meshChunk["name"].Value<string>();
-                mesh.name = name;
+                mesh.name = meshChunk["name"].Value<string>();
                 _meshes.Add(mesh);
 
                 var primitives = meshChunk["primitives"] as JArray;
@@ -207,12 +206,12 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                         int offset = 0;
                         if (attribute != null)
                         {
-                            var posOffset = attribute["POSITION"].Value<int>();
+                            var positionAccessor = attribute["POSITION"].Value<int>();
                             // Primitives sharing a POSITION accessor reuse the same vertex block
                             // and offset.
-                            if (pos2Offset.ContainsKey(posOffset))
+                            if (pos2Offset.ContainsKey(positionAccessor))
                             {
-                                offset = pos2Offset[posOffset];
+                                offset = pos2Offset[positionAccessor];
                             }
                         }
 
@@ -220,7 +219,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 
                         int indices = primitive["indices"].Value<int>();
                         var triangles = GetIndices(core, indices, offset);
-                        triangles = InversTriangle(triangles);
+                        triangles = InvertTriangles(triangles);
                         mesh.SetIndices(triangles, MeshTopology.Triangles, subMeshIndex);
 
                         // Primitives without a material add nothing, so the list can be shorter
@@ -497,16 +496,16 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         private List<int> GetIndices(VRMParserCore core, int indices, int offset)
         {
             Accessors accessors = BinaryHelper.GetAccessor(core, indices);
-            var td = BinaryHelper.GetBytesByAccessors(core, accessors, out var triangleName,
+            var indexBytes = BinaryHelper.GetBytesByAccessors(core, accessors, out var triangleName,
                 out var triangleComponentType);
             if (triangleComponentType == WebComponentType.UnsignedShort)
             {
-                return BinaryHelper.ToUInt16List(td).Select(x => (int) x + offset).ToList();
+                return BinaryHelper.ToUInt16List(indexBytes).Select(x => x + offset).ToList();
             }
 
             if (triangleComponentType == WebComponentType.UnsignedInt)
             {
-                return BinaryHelper.ToUInt32List(td).Select(x => x + offset).ToList();
+                return BinaryHelper.ToUInt32List(indexBytes).Select(x => x + offset).ToList();
             }
 
             throw new Exception($"Invalid indices type:{triangleComponentType}");
@@ -516,7 +515,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// Swaps the first and third index of each triangle, flipping its winding: (0,1,2) becomes
         /// (2,1,0). A count not divisible by three throws out of range.
         /// </summary>
-        private static List<int> InversTriangle(List<int> triangles)
+        private static List<int> InvertTriangles(List<int> triangles)
         {
             List<int> newTri = new List<int>();
             for (int i = 0; i < triangles.Count; i += 3)
