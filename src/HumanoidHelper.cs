@@ -29,7 +29,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             }
             // Works on a copy so sampling poses and creating missing children never alters
             // targetGo itself.
-            var myLocalGo = UnityEngine.Object.Instantiate(targetGo);
+            var localCopy = UnityEngine.Object.Instantiate(targetGo);
         
             //計算結果を貯めるClipを作成
             var clip = new AnimationClip()
@@ -41,23 +41,23 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             try
             {
                 // The handler reads the pose from the copy's transforms, so it must be built on
-                // myLocalGo and not on targetGo.
-                var humanoidAnimation = new HumanPoseHandler(avatar, myLocalGo.transform);
+                // localCopy and not on targetGo.
+                var poseHandler = new HumanPoseHandler(avatar, localCopy.transform);
 
                 //Bindingsを取得し
                 var bindings = AnimationUtility.GetCurveBindings(srcClip);
                 // Curves are fetched once up front so each sampled frame only evaluates them.
-                var dictionary= new Dictionary<EditorCurveBinding, AnimationCurve>();
+                var curves= new Dictionary<EditorCurveBinding, AnimationCurve>();
                 foreach (var srcCurveBinding in bindings)
                 {
                     var curve = AnimationUtility.GetEditorCurve(srcClip, srcCurveBinding);
-                    dictionary[srcCurveBinding] = curve;
+                    curves[srcCurveBinding] = curve;
                 }
                 var length = srcClip.length;
-                float FRAME_RATE = srcClip.frameRate;
+                float frameRate = srcClip.frameRate;
                 // Rounds up so the last partial frame is covered, e.g. length 1.01 s at 30 fps
                 // gives ceil(30.3) = 31.
-                int keyFrameCount=Mathf.CeilToInt(length * FRAME_RATE);
+                int keyFrameCount=Mathf.CeilToInt(length * frameRate);
                 
                 int muscleCount = HumanTrait.MuscleCount;
                 var muscleCurves = new AnimationCurve[muscleCount];
@@ -78,29 +78,29 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 {
                     // Float division gives the time in seconds; a frameRate of 0 would make every
                     // time infinite or NaN.
-                    var currentTime = i / FRAME_RATE;
+                    var currentTime = i / frameRate;
                     // The pose must be written into the copy's transforms before GetHumanPose
                     // reads it back.
-                    SetTransformFromCurves(myLocalGo.transform, dictionary, currentTime);
+                    SetTransformFromCurves(localCopy.transform, curves, currentTime);
 
                     // Allocated per frame; GetHumanPose fills in muscles, bodyPosition and
                     // bodyRotation.
-                    var values = new HumanPose();
-                    humanoidAnimation.GetHumanPose(ref values);
+                    var pose = new HumanPose();
+                    poseHandler.GetHumanPose(ref pose);
 
                     for (var m = 0; m < muscleCount; m++)
                     {
                         // One key per sampled frame, so every muscle curve has the same key times.
-                        muscleCurves[m].AddKey(currentTime, values.muscles[m]);
+                        muscleCurves[m].AddKey(currentTime, pose.muscles[m]);
                     }
-                    rootTPosXAnimationCurve.AddKey(currentTime, values.bodyPosition.x);
-                    rootTPosYAnimationCurve.AddKey(currentTime, values.bodyPosition.y);
-                    rootTPosZAnimationCurve.AddKey(currentTime, values.bodyPosition.z);
+                    rootTPosXAnimationCurve.AddKey(currentTime, pose.bodyPosition.x);
+                    rootTPosYAnimationCurve.AddKey(currentTime, pose.bodyPosition.y);
+                    rootTPosZAnimationCurve.AddKey(currentTime, pose.bodyPosition.z);
 
-                    rootQuaternionXAnimationCurve.AddKey(currentTime, values.bodyRotation.x);
-                    rootQuaternionYAnimationCurve.AddKey(currentTime, values.bodyRotation.y);
-                    rootQuaternionZAnimationCurve.AddKey(currentTime, values.bodyRotation.z);
-                    rootQuaternionWAnimationCurve.AddKey(currentTime, values.bodyRotation.w);
+                    rootQuaternionXAnimationCurve.AddKey(currentTime, pose.bodyRotation.x);
+                    rootQuaternionYAnimationCurve.AddKey(currentTime, pose.bodyRotation.y);
+                    rootQuaternionZAnimationCurve.AddKey(currentTime, pose.bodyRotation.z);
+                    rootQuaternionWAnimationCurve.AddKey(currentTime, pose.bodyRotation.w);
                 }
 
                 //Humanoidの差分の値を貯めたAnimationClipを作成
@@ -148,7 +148,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
             finally
             {
                 //ローカルのインスタンスを削除
-                UnityEngine.Object.DestroyImmediate(myLocalGo);
+                UnityEngine.Object.DestroyImmediate(localCopy);
             }
             
         }
