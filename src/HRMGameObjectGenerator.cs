@@ -17,7 +17,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
                 using var stream = new FileStream(path, FileMode.Open, FileAccess.Read);
                 
                 using var reader = new BinaryReader(stream);
-                var value = new string(reader.ReadChars(4));
+                var header = new string(reader.ReadChars(4));
                 var loader = new HLTFLoader(reader);
                 if (!loader.ReadJson())
                 {

@@ -45,15 +45,15 @@ namespace ALVERIX.SolvaZo.AssetGenerator
 			{
 				if (token is JObject parent)
 				{
-					if (parent.TryGetValue(relativePath[i], out JToken tmp))
+					if (parent.TryGetValue(relativePath[i], out JToken child))
 					{
-						if (tmp is null)
+						if (child is null)
 						{
 							return null;
 						}
 						else
 						{
-							token = tmp;
+							token = child;
 						}
 					}
 					else
