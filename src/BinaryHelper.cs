@@ -657,7 +657,7 @@ namespace ALVERIX.SolvaZo.AssetGenerator
         /// <returns></returns>
         private static int ComponentCount(string type)
         {
-            // Gives the number of components per element, not bytes. Unknown types return 0.
+            // Unknown types return 0.
             switch (type)
             {
                 case "SCALAR":
